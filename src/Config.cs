@@ -222,7 +222,10 @@ public sealed class Plugin : BasePlugin
         }
         if (!NativeCompatibility.Check(BepInEx.Paths.GameRootPath, Log.LogError, false)) return;
         NativeBase = native.BaseAddress;
-
+        LoadHooks();
+    }
+    internal void LoadHooks()
+    {
         Purchasing = Config.Bind("Fixes", "ManagerPurchasing", true,
             "Extend native supply targets and restock budgets with shared budgets, reserves, dish priorities and supplier preferences. Applies after saving.").Value;
         Balanced = Config.Bind("Managers", "BalancedSuppliers", true,
@@ -245,6 +248,9 @@ public sealed class Plugin : BasePlugin
             "Reuse an unchanged ordinary lighting refresh. Explicit refreshes and transitions continue. Applies after saving.").Value;
         Volumetrics = Config.Bind("Performance", "VolumetricFinalizeCache", true,
             "Reuse stable finalization commands. Setup/noise and light commands continue every frame. Applies after saving.").Value;
+        ConfigEntry<bool> workers = Config.Bind("Hauling", "GreenhouseWorkers", false,
+            "Let greenhouse consoles hire haulers, who deliver produce to your restaurants, and gardeners, who harvest and replant. Under development - not recommended for use yet. Applies at once.");
+        Hauling.HaulerRuntime.Enabled = workers.Value; workers.SettingChanged += (_, _) => Hauling.HaulerRuntime.Enabled = workers.Value;
         BusinessReminders.Bind(Config);
         QuickSaveInput.Bind(Config);
         RenderingOptions.Bind(Config);
@@ -280,6 +286,9 @@ public sealed class Plugin : BasePlugin
             ModFaults.Cleanup("Load cleanup: ModsMenu Clear", () => ModsMenu.Clear());
             ModFaults.Cleanup("Load cleanup: AvaVoice Clear", () => AvaVoice.Clear());
             ModFaults.Cleanup("Load cleanup: ShoppingMenu Clear", () => ShoppingMenu.Clear());
+            ModFaults.Cleanup("Load cleanup: HaulerMenu Clear", () => Hauling.HaulerMenu.Clear());
+            ModFaults.Cleanup("Load cleanup: HaulerRuntime Reset", () => Hauling.HaulerRuntime.Reset());
+            ModFaults.Cleanup("Load cleanup: HaulCommands Clear", () => Hauling.HaulCommands.Clear());
             ModFaults.Cleanup("Load cleanup: ShoppingNotifications Enabled = false;", () => ShoppingNotifications.Enabled = false);
             ModFaults.Cleanup("Load cleanup: Business reminders", BusinessReminderRefresh.RestoreVisible);
             ModFaults.Cleanup("Load cleanup: harmony UnpatchSelf", () => { featureHooks.Stop(); harmony.UnpatchSelf(); });
@@ -320,6 +329,9 @@ public sealed class Plugin : BasePlugin
         ManagerMenu.Clear();
         ModsMenu.Clear();
         ShoppingMenu.Clear();
+        Hauling.HaulerMenu.Clear();
+        Hauling.HaulerRuntime.Reset();
+        Hauling.HaulCommands.Clear();
         if (!SaveRecovery.CanUnload || CleanupRetries.HasPending || !RenderTextureCleanup.CanUnload) return false;
         if (!StopPumps()) return false;
         PerformanceCompatibility.Stop();

@@ -3,15 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Nivalis;
-using Nivalis.AISpots;
+using Nivalis.AISpot;
 using Nivalis.CraftingSystem;
 using Nivalis.GhostSystem;
 using Nivalis.GhostSystem.Ai;
 using Nivalis.GhostSystem.CustomerLoop;
-using Nivalis.GhostSystem.SaveSystem;
 using Nivalis.GhostSystem.WanderPoint;
 using Nivalis.InventorySystem;
-using Nivalis.Visuals;
 using NivalisUnofficialPatch.Core;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -30,10 +28,10 @@ internal static partial class HaulerRuntime
         private static bool Prefix(Ghost ghost)
         {
             if (ghost?.HasView == true &&
-                gardenWalkers.TryGetValue(ghost.Guid, out GardenWalker walker))
+                gardenWalkers.TryGetValue(ghost.Id, out GardenWalker walker))
             {
-                string id = ghost.Guid;
-                RunIsolated("restore garden character", () =>
+                string id = ghost.Id;
+                ModFaults.Cleanup("restore garden character", () =>
                 {
                     RestoreGardenCharacter(walker);
                     if (gardenWalkers.TryGetValue(id, out GardenWalker current) &&
@@ -52,11 +50,12 @@ internal static partial class HaulerRuntime
         private static void RemoveOwnedSpots(AreaGhost area)
         {
             if (area.View == null) return;
-            for (int i = ownedPickups.Count - 1; i >= 0; i--)
+            for (int i = pickupSpots.Count - 1; i >= 0; i--)
             {
-                OwnedPickup entry = ownedPickups[i];
+                OwnedPickup entry = pickupSpots[i];
+                if (entry.Home != area.Pointer) continue;
                 bool removed = false;
-                RunIsolated("detach pickup spot", () =>
+                ModFaults.Cleanup("detach pickup spot", () =>
                 {
                     if (entry.View != null && entry.Spot != null)
                     {
@@ -73,25 +72,25 @@ internal static partial class HaulerRuntime
                     }
                     removed = true;
                 });
-                RunIsolated("destroy pickup spot", () =>
+                ModFaults.Cleanup("destroy pickup spot", () =>
                 {
                     if (!removed)
                         throw new InvalidOperationException("Pickup registration remains unresolved.");
                     if (entry.Spot != null)
                         UnityEngine.Object.Destroy(entry.Spot.gameObject);
                 });
-                if (removed) ownedPickups.RemoveAt(i);
+                if (removed) pickupSpots.RemoveAt(i);
             }
         }
 
         private static void RemoveGreenhouseSpots(AreaGhost area)
         {
-            for (int i = ownedGreenhouseSpots.Count - 1; i >= 0; i--)
+            for (int i = workEndpoints.Count - 1; i >= 0; i--)
             {
-                WorkEndpoint entry = ownedGreenhouseSpots[i];
+                WorkEndpoint entry = workEndpoints[i];
                 if (entry.Ghost == null || entry.Ghost.Pointer != area.Pointer) continue;
                 bool removed = false;
-                RunIsolated("detach work spot", () =>
+                ModFaults.Cleanup("detach work spot", () =>
                 {
                     if (entry.Spot != null && entry.Owner.TryCast<UnityEngine.Object>() != null)
                     {
@@ -105,14 +104,14 @@ internal static partial class HaulerRuntime
                     }
                     removed = true;
                 });
-                RunIsolated("destroy work spot", () =>
+                ModFaults.Cleanup("destroy work spot", () =>
                 {
                     if (!removed)
                         throw new InvalidOperationException("Work registration remains unresolved.");
                     if (entry.Spot != null)
                         UnityEngine.Object.Destroy(entry.Spot.gameObject);
                 });
-                if (removed) ownedGreenhouseSpots.RemoveAt(i);
+                if (removed) workEndpoints.RemoveAt(i);
             }
         }
     }

@@ -257,6 +257,27 @@ internal static class ManagerPolicies
                 }
                 loadTeardown = false;
             }
+            else { Commit(); }
+        }
+
+        // The native load finished: the staged companion becomes this session's accounting.
+        private static void Commit()
+        {
+            var error = loadingError;
+            try
+            {
+                if (error is null && ManagerPolicyStore.Hash(Native(loadingSlot)) != loadingRevision)
+                { error = new InvalidDataException("Native save changed while manager policies were loading."); }
+            }
+            catch (System.Exception hash) { error = hash; }
+            document = error is null ? staged ?? new() : new();
+            Account = new(document.Ledger);
+            Reports.Clear(); ManagerSharedBudget.Reset();
+            StorageError = null; staged = null; loadingRevision = null; loadingSlot = null;
+            loadingError = null; loadTeardown = false;
+            ++Revision;
+            if (error is not null)
+            { Fault("Manager policies could not be loaded; paid manager purchases suspended. Restore the matching save/companion pair.", error); }
         }
     }
 
@@ -297,7 +318,7 @@ internal sealed class RestockReport
 
 internal static class ManagerPurchasingCompatibility
 {
-    internal const string FarmId = "modauthor.nivalis.farmsupply";
+    internal const string FarmId = "zenribex.nivalis.farmsupply";
     private static readonly ConfigDefinition supplyEnabled = new("Supply", "Enabled");
     private static bool warned;
 
@@ -456,6 +477,8 @@ internal static class ManagerSharedBudget
     private static readonly Dictionary<string, long> blocked = new();
     internal static void Reset() { blocked.Clear(); }
     internal static void Attempt(string venue) { blocked.Remove(venue); }
+    internal static bool Blocked(string venue)
+    { return blocked.TryGetValue(venue, out var until) && TimeOfDayManager.TotalGameSeconds < until; }
     internal static void Unavailable(string venue)
     {
         if (!blocked.ContainsKey(venue) && blocked.Count >= 512)

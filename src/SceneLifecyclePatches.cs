@@ -16,7 +16,7 @@ namespace NivalisUnofficialPatch;
 // awaited, or invoked here.
 internal static class SceneLifecyclePatches
 {
-    private static readonly Il2CppReferenceArray<Collider> Hits = new(64);
+    private static readonly Il2CppReferenceArray<Collider> Hits = new(64L);
 
     internal static long NavigationCorrections;
     internal static long NavigationUnresolved;
@@ -80,7 +80,7 @@ private static class CursorDuringPlayerTeardown
     typeof(CharacterMovement), nameof(CharacterMovement.EnableAgent))]
 private static class EnableNavigation
 {
-    private static readonly Il2CppStructArray<RaycastHit> Crossings = new(64);
+    private static readonly Il2CppStructArray<RaycastHit> Crossings = new(64L);
 
     private static bool Prefix(CharacterMovement __instance, bool enable)
     {

@@ -190,7 +190,7 @@ internal static class MenuVisuals
         return rect;
     }
 
-    internal static TextMeshProUGUI Text(Transform parent, TextMeshProUGUI source, string text, float size)
+    internal static TextMeshProUGUI Text(Transform parent, TextMeshProUGUI source, string text, float size = 18)
     {
         var label = Rect(parent, "Label").gameObject.AddComponent<TextMeshProUGUI>();
         label.font = source.font;

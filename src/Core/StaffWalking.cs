@@ -252,7 +252,7 @@ internal static class StaffWalking
                     multiplier = InteractionMultiplier;
                 }
                 else if (action?.TryCast<IdleAction>() is { } idle &&
-                    IsWorkAnimation(idle.Animation))
+                    IsWorkAnimation(idle.animation))
                 {
                     multiplier = InteractionMultiplier;
                 }

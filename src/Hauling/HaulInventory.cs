@@ -69,6 +69,38 @@ namespace NivalisUnofficialPatch.Hauling
         internal int Available(ItemType crop)
             => HaulInventoryQueries.CountUsable(Surplus, crop.Guid);
 
+        // Carried goods go back to greenhouse storage; false while storage has no room for the rest.
+        internal bool ReturnCargo()
+        {
+            foreach (var item in Instances(Cargo))
+                if (Surplus.ItemCount >= SurplusLimit || !Transfer(Cargo, item, i => Surplus.TryAdd(i), i => Contains(Surplus, i))) return false;
+            return true;
+        }
+
+        internal int Load(ItemType crop, int reserved, int capacity)
+        {
+            var moved = 0;
+            foreach (var item in Instances(Surplus, crop.Guid))
+                if (moved < Math.Min(reserved, capacity) && item.Data.UsableForResale
+                    && Transfer(Surplus, item, i => Cargo.TryAdd(i), i => Contains(Cargo, i))) moved++;
+            return moved;
+        }
+
+        // A settlement delivery empties the cargo; a normal one hands over only goods fit for resale.
+        internal int Deliver(VenueAreaGhost venue, string crop, int units, bool settlement)
+        {
+            var moved = 0;
+            foreach (var item in Instances(Cargo, crop))
+            {
+                if (moved >= units) break;
+                if (!settlement && !item.Data.UsableForResale) continue;
+                var target = item.Type.RequiresRefridgeration ? venue.JointInventory.RefridgeratedInventory : venue.JointInventory.NormalInventory;
+                if (!Transfer(Cargo, item, i => target.TryAdd(i), i => Contains(target, i))) break;
+                moved++;
+            }
+            return moved;
+        }
+
         public void Dispose()
         {
         }

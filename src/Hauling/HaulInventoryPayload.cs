@@ -78,5 +78,16 @@ namespace NivalisUnofficialPatch.Hauling
             return false;
         }
 
+        internal static int CountUsable(ItemContainer container, string itemGuid)
+        {
+            var count = 0;
+            for (var node = container._items.First; node != null; node = node.Next)
+            {
+                var data = node.Value._instanceData;
+                for (var i = 0; i < data.Count; i++)
+                    if (data[i].Type.Guid == itemGuid && data[i].Data.UsableForResale) count++;
+            }
+            return count;
+        }
     }
 }

@@ -7,7 +7,6 @@ using Il2CppInterop.Runtime.Runtime;
 using Nivalis;
 using Nivalis.GhostSystem.Ai;
 using Nivalis.InventorySystem;
-using Nivalis.LocalizationSystem;
 using Nivalis.SkillSystem;
 using NivalisUnofficialPatch.Core;
 using UnityEngine;

@@ -17,7 +17,7 @@ namespace NivalisUnofficialPatch.Hauling
                 {
                     used += Math.Max(0, cargoCount(crew));
                     if (crew.Key != buyer.Key && !crew.Job.PurchaseCommitted &&
-                        crew.Job.Phase is HaulPhase.Outbound or HaulPhase.Deliver)
+                        crew.Job.Phase is HaulPhase.ToSupplies or HaulPhase.DepositSupplies)
                         used += Math.Max(0, crew.Job.Reserved);
                 }
             return (int)Math.Max(0, capacity - used);
@@ -30,7 +30,7 @@ namespace NivalisUnofficialPatch.Hauling
                     (crew.PendingReplant.ContainsKey(module) ||
                      crew.IsEmployed &&
                      crew.Job.Module == module &&
-                     crew.Job.Phase is HaulPhase.Reset or HaulPhase.Return or HaulPhase.Onboarding or
+                     crew.Job.Phase is HaulPhase.Inspect or HaulPhase.Return or HaulPhase.ToCrop or
                          HaulPhase.Harvest or HaulPhase.Load or HaulPhase.Plant))
                     return true;
             return false;
@@ -39,9 +39,13 @@ namespace NivalisUnofficialPatch.Hauling
             long now, string except = null)
             => (int)Math.Min(int.MaxValue, crews.Where(c =>
                 c.Key != except && c.IsEmployed && !c.Dismissing && c.Job.Destination == venue &&
-                c.Job.Crop == item && c.Job.Phase is HaulPhase.Purchase or HaulPhase.Harvest or
-                HaulPhase.Load or HaulPhase.Onboarding or HaulPhase.Provision && c.Job.Deadline > now)
+                c.Job.Crop == item && c.Job.Phase is HaulPhase.ToCrop or HaulPhase.Harvest or
+                HaulPhase.Load or HaulPhase.ToRestaurant or HaulPhase.Unload && c.Job.Deadline > now)
                 .Sum(c => c.Job.Reserved));
+
+        // A hauler's reservation still claims greenhouse stock until the goods are loaded.
+        internal static bool Active(GreenhouseCrew crew, long now)
+            => crew.IsEmployed && crew.Job.Phase == HaulPhase.Load && crew.Job.Reserved > 0 && crew.Job.Deadline > now;
 
         internal static HaulDemand? Choose(IEnumerable<HaulDemand> demands, HaulOptions options)
         {

@@ -104,7 +104,7 @@ namespace NivalisUnofficialPatch.Hauling
                 if (!__result) return;
                 try
                 {
-                    if (HaulerRuntime.PersistenceState != HaulingOperationState.Ready) HaulerRuntime.Snapshot();
+                    if (HaulerRuntime.PersistenceState != HaulPersistenceState.None) HaulerRuntime.Snapshot();
                     HaulRevisionStore.Save(Native(saveName), Companion(saveName), HaulerRuntime.Document);
                 }
                 catch (Exception exception)

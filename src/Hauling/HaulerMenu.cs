@@ -129,7 +129,7 @@ internal static partial class HaulerMenu
         iterating = true;
         try
         {
-            foreach (var view in visible)
+            foreach (var view in visible.ToArray())
             {
                 try
                 {
@@ -255,7 +255,7 @@ internal static partial class HaulerMenu
                 });
                 tabPanel.SetActive(true);
                 staffPanel.SetInvisibleImmediate();
-                CanvasBehaviourManager.RegisterRuntimeChildren(tabPanel, out tabPanelCanvas);
+                CanvasBehaviourManager.RegisterRuntimeChildren(tabPanel, ref tabPanelCanvas);
 
                 var parking = new GameObject("Greenhouse.StaffConstruction");
                 parking.SetActive(false);
@@ -279,7 +279,7 @@ internal static partial class HaulerMenu
                     while (tabs.events.Count < tabs.panels.Length) tabs.events.Add(new());
                     FitTabs();
                     entryObject.SetActive(true);
-                    CanvasBehaviourManager.RegisterRuntimeChildren(entryObject, out entryCanvas);
+                    CanvasBehaviourManager.RegisterRuntimeChildren(entryObject, ref entryCanvas);
                 }
                 finally { UnityEngine.Object.Destroy(parking); }
             }
@@ -333,8 +333,7 @@ internal static partial class HaulerMenu
 
         internal void Hidden()
         {
-            if (iterating) retired.Add(this);
-            else visible.Remove(this);
+            visible.Remove(this);
             Close();
             page = 0; selectedSlot = 0;
         }
@@ -400,7 +399,7 @@ internal static partial class HaulerMenu
                 root = MenuVisuals.Rect(staffPanel.transform, "StaffUnavailable").gameObject;
                 var message = MenuVisuals.Text(root.transform, font, "Staff menu unavailable. Your game has not been saved or changed by opening this tab.\n" + error.Message + "\nClose this menu and reload before trying again.", 22);
                 message.rectTransform.offsetMin = new(24, 24); message.rectTransform.offsetMax = new(-24, -24);
-                CanvasBehaviourManager.RegisterRuntimeChildren(root, out panelCanvas);
+                CanvasBehaviourManager.RegisterRuntimeChildren(root, ref panelCanvas);
                 ModFaults.Report("Greenhouse staff menu", error);
             }
         }
@@ -549,7 +548,7 @@ internal static partial class HaulerMenu
             AddScrollbar();
             root.transform.SetAsLastSibling();
             root.SetActive(true);
-            CanvasBehaviourManager.RegisterRuntimeChildren(root, out panelCanvas);
+            CanvasBehaviourManager.RegisterRuntimeChildren(root, ref panelCanvas);
             RefreshScrollRouting();
             Refresh();
             Reflow();
@@ -964,7 +963,7 @@ internal static partial class HaulerMenu
         private void FinishStaff()
         {
             root.SetActive(true);
-            CanvasBehaviourManager.RegisterRuntimeChildren(root, out panelCanvas);
+            CanvasBehaviourManager.RegisterRuntimeChildren(root, ref panelCanvas);
             RefreshScrollRouting();
             RefreshStaff();
             var first = controls.FirstOrDefault(c => c.interactable && c.gameObject.activeInHierarchy);
@@ -1158,7 +1157,7 @@ internal static partial class HaulerMenu
             if (!withdrawing && produce.ItemCount >= 128)
                 Note(storageRoot.transform, "Storage is full. Withdraw items or let a hauler complete a delivery.", 40, 17);
             lastStorageCount = produce.ItemCount; lastBackpackCount = backpack.ItemCount;
-            if (panelCanvas != null) CanvasBehaviourManager.RegisterRuntimeChildren(storageRoot, out _);
+            if (panelCanvas != null) { CanvasBehaviourManager storageCanvas = null; CanvasBehaviourManager.RegisterRuntimeChildren(storageRoot, ref storageCanvas); }
             RefreshStaff(); Reflow();
             if (page == 4 && root.activeInHierarchy) controls.FirstOrDefault(c => c != null && c.interactable && c.transform.IsChildOf(storageRoot.transform))?.Select();
         }

@@ -114,7 +114,7 @@ internal static class SaveRecovery
                     using(var input=File.OpenRead(RecoveryFiles.Under(folder,"source/"+pair.Key))) { input.CopyTo(output); output.Flush(true); } }
                 if(File.Exists(RecoveryFiles.Under(folder,"source/"+pair.Key)+".required")) using(var output=new FileStream(target+".required",FileMode.CreateNew,System.IO.FileAccess.Write,System.IO.FileShare.None)) { request.OwnedCopies.Add("config/"+RecoveryFiles.TargetCompanion(request,pair.Key)+".required"); RecoveryFiles.Write(Path.Combine(folder,"journal.json"),request); var marker=Encoding.UTF8.GetBytes(request.NativeHash); output.Write(marker,0,marker.Length); output.Flush(true); }
             }
-            SerializationManager.Instance.Load(request.TargetSlot);
+            SerializationManager.Instance.Load(request.TargetSlot); readyToPublish=true;
         }
         catch(Exception error) { Fail(error); throw; }
     }

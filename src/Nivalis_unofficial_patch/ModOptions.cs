@@ -18,7 +18,7 @@ static class ModOptions
             "cyvevia.nivalis.slowdays" => "Better Time",
             "cyvevia.nivalis.trackedquestshud" => "Tracked Quests HUD",
             "cyvevia.nivalis.citylife" => "City Life",
-            "examplemodder.nivalisperformancefix" => "Nivalis Performance Fix",
+            PerformanceCompatibility.PeerId => "Nivalis Performance Fix",
             _ => info.Metadata.Name
         })
         .Distinct()
@@ -73,22 +73,24 @@ static class ModOptions
             {
                 var feature = (PerformanceFeature)i;
                 result.Add(new ModOption(compatibility.Requested[i], "Unofficial Patch / Compatibility",
-                    performanceTitles[i], performanceHelp[i], true, 0f, compatibility.Supported ? 2 : 1, 1f, default_value: compatibility.Startup[i],
+                    performanceTitles[i], performanceHelp[i], true, 0f, compatibility.Supported ? 2 : 1, 1f, startup: compatibility.Startup[i],
                     status: () => PerformanceCompatibility.Status(feature),
-                    formatter: value => (PerformanceOwner)value == PerformanceOwner.None ? "Off keeps the original game behavior."
-                        : feature == PerformanceFeature.CharacterAnimation
+                    describe: value => (PerformanceOwner)value == PerformanceOwner.None ? "Off keeps the original game behavior."
+                        : feature == PerformanceFeature.Animation
                             ? (PerformanceOwner)value == PerformanceOwner.OtherMod ? "Nivalis Performance Fix uses its animation sliders below. Higher frame gaps make movement more choppy." : "Unofficial Patch uses its animation slider above. Stronger reductions can make movement less smooth."
                             : "Only the selected mod runs this shared feature. Other settings from both mods can still be active."));
             }
             if (compatibility.Supported)
             {
-                result.Add(new ModOption(compatibility.Restore, "Unofficial Patch / Compatibility", "Restore Nivalis Performance Fix switches", "Restore the switches saved before coordination. Keeps later changes you made. Save and restart to hand control back to Nivalis Performance Fix.", true, default_value: false));
+                result.Add(new ModOption(compatibility.Restore, "Unofficial Patch / Compatibility", "Restore Nivalis Performance Fix switches", "Restore the switches saved before coordination. Keeps later changes you made. Save and restart to hand control back to Nivalis Performance Fix.", true, startup: false));
             }
         }
         Add("cyvevia.nivalis.slowdays", "Time", "ClockRate", "Better Time", "Clock speed", "1.0 is normal speed; 0.5 is half speed; 0.0 freezes natural time. Waiting still works.", false, 0f, 2f, .1f);
         Add("cyvevia.nivalis.slowdays", "Balance", "ScaleCustomerArrivals", "Better Time", "Pause new visits when time is frozen", "Stop new customer visits when Clock speed is 0. Using Wait still allows visits.");
         Add("cyvevia.nivalis.unofficialpatch", "HUD", "HideBusinessReminders", "Unofficial Patch / HUD", "Hide business reminders",
             "Hide automatic venue setup and restocking reminders. Native quest filtering controls quest visibility.");
+        Add("cyvevia.nivalis.unofficialpatch", "Hauling", "GreenhouseWorkers", "Unofficial Patch / Greenhouse workers", "Greenhouse workers",
+            "Hire haulers and gardeners at greenhouse consoles: haulers deliver produce to your restaurants, gardeners harvest and replant. Under development - not recommended for use yet. Off by default.");
         Add("cyvevia.nivalis.citylife", "General", "Enabled", "City Life", "Enable City Life", "Enable hunger, thirst, cleanliness and household actions. Stored food is kept when turned off.");
         Add("cyvevia.nivalis.citylife", "Display", "ShowNeeds", "City Life", "Show needs on screen", "Show your food, water and cleanliness bars during gameplay.");
         Add("cyvevia.nivalis.citylife", "Needs", "Nutrition", "City Life / Needs", "Food and nutrition", "Enable hunger and the benefits of eating well.");
@@ -100,22 +102,22 @@ static class ModOptions
         Add("cyvevia.nivalis.citylife", "Effects", "FedMovement", "City Life / Effects", "Walking speed when well fed", "1 is normal walking speed. Higher values make you walk faster when well fed.", min: 1f, max: 1.5f, step: .05f);
         if (compatibility?.Supported == true)
         {
-            Add("examplemodder.nivalisperformancefix", "General", "Enabled", "Nivalis Performance Fix", "Enable Nivalis Performance Fix", "Turn this mod's features on or off. Turning it off does not switch shared features to Unofficial Patch.");
-            Add("examplemodder.nivalisperformancefix", "Animation", "NearDistance", "Nivalis Performance Fix / Animation quality", "Keep smooth animations within", "Distance in metres. Higher values keep nearby characters smoother. Used when Compatibility selects Nivalis Performance Fix.", min: 0f, max: 50f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "Animation", "FarDistance", "Nivalis Performance Fix / Animation quality", "Use the largest animation gap beyond", "Distance in metres. Higher values keep animation smoother farther away. Keep this above the smooth-animation distance.", min: 1f, max: 100f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "Animation", "MaxVisibleStep", "Nivalis Performance Fix / Animation quality", "Maximum frames between visible animations", "Visual change: 1 updates every frame; 6 can update only once per six frames. Higher values make characters more choppy.", min: 1f, max: 10f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "Animation", "OffscreenStep", "Nivalis Performance Fix / Animation quality", "Frames between offscreen animations", "Higher values reduce animation work outside the camera view. Very high values can delay visible recovery when you turn.", min: 1f, max: 30f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "Animation", "Jitter", "Nivalis Performance Fix / Animation quality", "Vary animation timing", "Spread work by slightly varying frame gaps. Visual change: animation timing can look less even.", min: 0f, max: 1f, step: .01f);
-            Add("examplemodder.nivalisperformancefix", "CharacterDetails", "LookAt", "Nivalis Performance Fix / Character detail", "Reduce distant head movement", "Visual change: distant characters can stop looking around. Used when Compatibility selects Nivalis Performance Fix for head and face movement.", min: 0f, max: 1f, step: .01f);
-            Add("examplemodder.nivalisperformancefix", "CharacterDetails", "LipSync", "Nivalis Performance Fix / Character detail", "Reduce distant lip movement", "Visual change: distant characters can stop moving their mouths. Dialogue and audio continue. Used when Compatibility selects Nivalis Performance Fix for head and face movement.", min: 0f, max: 1f, step: .01f);
-            Add("examplemodder.nivalisperformancefix", "CharacterDetails", "LookAtDistance", "Nivalis Performance Fix / Character detail", "Keep head movement within", "Distance in metres. Higher values keep head movement farther away.", min: 5f, max: 100f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "CharacterDetails", "LipSyncDistance", "Nivalis Performance Fix / Character detail", "Keep lip movement within", "Distance in metres. Higher values keep lip movement farther away.", min: 5f, max: 100f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "LensFlares", "Enabled", "Nivalis Performance Fix / Lighting effects", "Reuse Nivalis Performance Fix lens-flare checks", "Visual caution: when many flares are visible, cached checks can change which flares appear. Turn off if flares flicker or disappear. This switch belongs to Nivalis Performance Fix.", min: 0f, max: 1f, step: .01f);
-            Add("examplemodder.nivalisperformancefix", "Cameras", "SkyInterval", "Nivalis Performance Fix / Sky quality", "Frames between sky updates", "Visual change: 1 updates every frame; 2 updates every other frame. Higher values can cause visible stepping while looking around. Used when Compatibility selects Nivalis Performance Fix.", min: 1f, max: 10f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "Navigation", "Enabled", "Nivalis Performance Fix / NPC movement", "Reuse recent walking routes", "Skip some route recalculations. NPCs can react more slowly to changed obstacles. Turn off if their routes look wrong.", min: 0f, max: 1f, step: .01f);
-            Add("examplemodder.nivalisperformancefix", "Navigation", "Interval", "Nivalis Performance Fix / NPC movement", "Frames between route checks", "Higher values do fewer route checks, but NPCs may react later to obstacles.", min: 1f, max: 30f, step: 1f);
-            Add("examplemodder.nivalisperformancefix", "Spawns", "SpreadSeconds", "Nivalis Performance Fix / Crowds", "Spread crowd arrivals over", "Time in seconds. Higher values make crowd arrivals more gradual. Used when Compatibility selects Nivalis Performance Fix.", min: .5f, max: 15f, step: .5f);
-            Add("examplemodder.nivalisperformancefix", "Agents", "Interval", "Nivalis Performance Fix / Crowds", "Frames between schedule checks", "Higher values check NPC schedules less often and can delay their reactions. Used when Compatibility selects Nivalis Performance Fix.", min: 1f, max: 60f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "General", "Enabled", "Nivalis Performance Fix", "Enable Nivalis Performance Fix", "Turn this mod's features on or off. Turning it off does not switch shared features to Unofficial Patch.");
+            Add(PerformanceCompatibility.PeerId, "Animation", "NearDistance", "Nivalis Performance Fix / Animation quality", "Keep smooth animations within", "Distance in metres. Higher values keep nearby characters smoother. Used when Compatibility selects Nivalis Performance Fix.", min: 0f, max: 50f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "Animation", "FarDistance", "Nivalis Performance Fix / Animation quality", "Use the largest animation gap beyond", "Distance in metres. Higher values keep animation smoother farther away. Keep this above the smooth-animation distance.", min: 1f, max: 100f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "Animation", "MaxVisibleStep", "Nivalis Performance Fix / Animation quality", "Maximum frames between visible animations", "Visual change: 1 updates every frame; 6 can update only once per six frames. Higher values make characters more choppy.", min: 1f, max: 10f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "Animation", "OffscreenStep", "Nivalis Performance Fix / Animation quality", "Frames between offscreen animations", "Higher values reduce animation work outside the camera view. Very high values can delay visible recovery when you turn.", min: 1f, max: 30f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "Animation", "Jitter", "Nivalis Performance Fix / Animation quality", "Vary animation timing", "Spread work by slightly varying frame gaps. Visual change: animation timing can look less even.", min: 0f, max: 1f, step: .01f);
+            Add(PerformanceCompatibility.PeerId, "CharacterDetails", "LookAt", "Nivalis Performance Fix / Character detail", "Reduce distant head movement", "Visual change: distant characters can stop looking around. Used when Compatibility selects Nivalis Performance Fix for head and face movement.", min: 0f, max: 1f, step: .01f);
+            Add(PerformanceCompatibility.PeerId, "CharacterDetails", "LipSync", "Nivalis Performance Fix / Character detail", "Reduce distant lip movement", "Visual change: distant characters can stop moving their mouths. Dialogue and audio continue. Used when Compatibility selects Nivalis Performance Fix for head and face movement.", min: 0f, max: 1f, step: .01f);
+            Add(PerformanceCompatibility.PeerId, "CharacterDetails", "LookAtDistance", "Nivalis Performance Fix / Character detail", "Keep head movement within", "Distance in metres. Higher values keep head movement farther away.", min: 5f, max: 100f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "CharacterDetails", "LipSyncDistance", "Nivalis Performance Fix / Character detail", "Keep lip movement within", "Distance in metres. Higher values keep lip movement farther away.", min: 5f, max: 100f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "LensFlares", "Enabled", "Nivalis Performance Fix / Lighting effects", "Reuse Nivalis Performance Fix lens-flare checks", "Visual caution: when many flares are visible, cached checks can change which flares appear. Turn off if flares flicker or disappear. This switch belongs to Nivalis Performance Fix.", min: 0f, max: 1f, step: .01f);
+            Add(PerformanceCompatibility.PeerId, "Cameras", "SkyInterval", "Nivalis Performance Fix / Sky quality", "Frames between sky updates", "Visual change: 1 updates every frame; 2 updates every other frame. Higher values can cause visible stepping while looking around. Used when Compatibility selects Nivalis Performance Fix.", min: 1f, max: 10f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "Navigation", "Enabled", "Nivalis Performance Fix / NPC movement", "Reuse recent walking routes", "Skip some route recalculations. NPCs can react more slowly to changed obstacles. Turn off if their routes look wrong.", min: 0f, max: 1f, step: .01f);
+            Add(PerformanceCompatibility.PeerId, "Navigation", "Interval", "Nivalis Performance Fix / NPC movement", "Frames between route checks", "Higher values do fewer route checks, but NPCs may react later to obstacles.", min: 1f, max: 30f, step: 1f);
+            Add(PerformanceCompatibility.PeerId, "Spawns", "SpreadSeconds", "Nivalis Performance Fix / Crowds", "Spread crowd arrivals over", "Time in seconds. Higher values make crowd arrivals more gradual. Used when Compatibility selects Nivalis Performance Fix.", min: .5f, max: 15f, step: .5f);
+            Add(PerformanceCompatibility.PeerId, "Agents", "Interval", "Nivalis Performance Fix / Crowds", "Frames between schedule checks", "Higher values check NPC schedules less often and can delay their reactions. Used when Compatibility selects Nivalis Performance Fix.", min: 1f, max: 60f, step: 1f);
         }
         if (IL2CPPChainloader.Instance.Plugins.TryGetValue("nivalis.greenhouse", out var greenhouse) && greenhouse.Instance is BasePlugin greenhousePlugin)
         {

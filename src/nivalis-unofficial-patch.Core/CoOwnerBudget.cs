@@ -29,7 +29,7 @@ internal sealed class ManagerSpendLedger
 
 internal static class WeightedBudgetAllocator
 {
-    internal static int Weight(FundingPriority priority) => priority == FundingPriority.Essential ? 1
+    internal static int Weight(FundingPriority priority) => priority == FundingPriority.Low ? 1
         : priority == FundingPriority.High ? 4 : 2;
 
     internal static Dictionary<string, int> Allocate(IReadOnlyList<FundingCandidate> roster, int funds)

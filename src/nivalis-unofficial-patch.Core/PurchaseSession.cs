@@ -23,6 +23,13 @@ internal sealed class PurchaseSession
     }
 }
 
+internal interface IIngredientTrade
+{
+    int Withdraw(int quantity);
+    bool Purchase(int totalPrice);
+    void ReturnUncommitted();
+}
+
 internal static class IngredientTrade
 {
     internal static bool Execute(IIngredientTrade trade, int quantity, int unitPrice)

@@ -7,7 +7,6 @@ using BepInEx;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.Runtime;
-using MonoMod.RuntimeDetour;
 using Nivalis;
 using Nivalis.GhostSystem;
 using Nivalis.GhostSystem.Ai;
@@ -156,11 +155,13 @@ internal static partial class HaulerRuntime
                      .GroupBy(item => item.Type.Guid).OrderBy(g => g.Key, StringComparer.Ordinal))
         {
             var crop = group.First().Type;
-            var claimed = Document.Greenhouses.Values.Where(state => HaulReservations.Active(state, Now)).Sum(state => state.Reserved);
+            var claimed = Document.Greenhouses.Values.Where(state => HaulReservations.Active(state, Now)).Sum(state => state.Job.Reserved);
             var quantity = (int)Math.Max(0, inventory.Available(crop) - claimed - PlantingReserve(crew.Greenhouse, crop.Guid));
             if (quantity == 0) continue;
             usable = true;
-            if (HaulReservations.Choose(Demands(crew, crop, home), crew.Options) is not { } demand) continue;
+            var demands = Demands(crew, crop, home).Where(d => d.Route >= 0 && crew.Options.Allows(d.Venue)).ToList();
+            destination |= demands.Count > 0; needed |= demands.Any(d => d.Missing > 0); room |= demands.Any(d => d.Missing > 0 && d.Capacity > 0);
+            if (HaulReservations.Choose(demands, crew.Options) is not { } demand) continue;
             if (selected is { } best && HaulReservations.Compare(demand, best, crew.Options) >= 0) continue;
             selected = demand;
             available = quantity;
@@ -337,14 +338,6 @@ internal static partial class HaulerRuntime
         crew.RetryAfter = Now + 30;
         crew.Status = crew.Options.Working(Now) ? "Idle" : "Off shift";
         if (crew.Dismissing) FinishDismissal(crew);
-    }
-
-    private static bool Near(AgentGhost agent, Ghost point, GhostAISpotReference spot, float tolerance = 0.75f)
-    {
-        if (agent.SceneIndex != point.SceneIndex) return false;
-        var view = ((Il2CppObjectBase)agent.LoadedView)?.TryCast<Agent>();
-        return Vector3.Distance(view?.Character != null ? view.Character.ThisTransform.position : agent.Position,
-            spot.GetPosition(point)) <= tolerance;
     }
 
 }

@@ -1,5 +1,4 @@
 using System;
-using MonoMod.RuntimeDetour;
 using UnityEngine;
 
 namespace NivalisUnofficialPatch;

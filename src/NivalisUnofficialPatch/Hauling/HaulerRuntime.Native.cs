@@ -225,17 +225,6 @@ internal static partial class HaulerRuntime
     internal static HaulingDocument Document = new();
     internal static bool Enabled;
     private static long processedClock = -1, clockGeneration = -1;
-    private static bool iu(Pose pose, ref cp probe)
-    {
-        if (!NavMesh.SamplePosition(pose.position, out NavMeshHit sample, .6f, probe.nav.areaMask) || (sample.position - pose.position).sqrMagnitude > .36f) return false;
-        probe.sampled = true;
-        if (!HaulArrival.Clear(sample.position, probe.nav)) return false;
-        probe.clear = true;
-        probe.path.ClearCorners();
-        if (!NavMesh.CalculatePath(probe.start.position, sample.position, probe.nav.areaMask, probe.path) || probe.path.status is not NavMeshPathStatus.PathComplete) return false;
-        probe.desired = new Pose(sample.position, pose.rotation);
-        return true;
-    }
 
     private static readonly List<DoorPassage> doorPassages = [];
     private static readonly List<WorkEndpoint> workEndpoints = [];

@@ -119,6 +119,11 @@ sealed class HaulerStaffWidgets
         return worker;
     }
 
+    internal static void SetShift(MinMaxSlider slider, Vector2 value, Action<Vector2> changed) {
+        slider.SetValueWithoutNotify(value);
+        slider.OnValueChanged = changed;
+    }
+
     static void Place(RectTransform rect, float top, float height) {
         rect.localScale = Vector3.one;
         rect.anchorMin = new(0, 1); rect.anchorMax = Vector2.one;

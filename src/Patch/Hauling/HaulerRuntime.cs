@@ -395,7 +395,7 @@ namespace NivalisUnofficialPatch.Hauling
             Vendor vendor = null;
             if (supplyTrips.TryGetValue(crew.Key, out var trip) &&
                 ReferenceEquals(trip.Job, crew.Job))
-                vendor = trip.Destination;
+                vendor = trip.Source;
             else
             {
                 using var handle =
@@ -598,16 +598,6 @@ namespace NivalisUnofficialPatch.Hauling
                    agent.LoadedView?.TryCast<Agent>()
                        ?.Character?.Pointer ==
                    walker.Character.Pointer;
-        }
-
-        private static bool InsideGarden(
-            GreenhouseArea area,
-            UnityEngine.Vector3 point)
-        {
-            return (area.placeableObjectTracker ??
-                throw new WorkerWorldPendingException(
-                    "Waiting for greenhouse interior bounds"))
-                .Inside(point + UnityEngine.Vector3.up * 0.15f);
         }
 
         private static void GardenRest(GardenWalker walker)

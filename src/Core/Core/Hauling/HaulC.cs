@@ -148,7 +148,7 @@ internal static partial class HaulCommands
             var aggregate = new AggregateException(
                 "Worker save-state restoration failed.", failures);
             if (HaulerRuntime.TryCrew(__instance, out GreenhouseCrew crew))
-                HaulerRuntime.Fault(crew, aggregate, throwNow: false);
+                HaulerRuntime.Fault(crew, aggregate, inventoryUnchanged: false);
             return aggregate;
         }
     }

@@ -233,8 +233,8 @@ internal static partial class HaulerRuntime
             if (crew.Role == WorkerRole.Gardener)
                 crew.PendingReplant.Clear();
             if (crew.Role == WorkerRole.Hauler &&
-                crew.Job.Phase is HaulPhase.Collect or HaulPhase.SupplyCollect or
-                    HaulPhase.Delivering or HaulPhase.Leaving)
+                crew.Job.Phase is HaulPhase.Load or HaulPhase.ToSupplies or
+                    HaulPhase.ToRestaurant or HaulPhase.Return)
                 crew.Job.Return();
             crew.Job.RouteIssued = false;
             crew.Job.RouteTransit = "";
@@ -268,7 +268,7 @@ internal static partial class HaulerRuntime
             throw new InvalidOperationException("Greenhouse storage failed. Reload before hiring.");
         if (!Enabled || StorageError != null || crew.IsEmployed)
             throw new InvalidOperationException(
-                StorageError ?? "This greenhouse already has a hauler.");
+                StorageError ?? (Enabled ? "This greenhouse already has a hauler." : "Greenhouse workers are disabled in Settings > Mods."));
         GreenhouseAreaGhost home = Home(crew.Greenhouse) ??
             throw new InvalidOperationException("Greenhouse is unavailable.");
         if (!Singleton<PlayerManager>.Instance.LocalPlayer.IsOwningProperty(home.Property))
@@ -363,7 +363,7 @@ internal static partial class HaulerRuntime
             if (Inventory(crew).Cargo.ItemCount != 0)
                 throw new InvalidOperationException(
                     "This worker has retained cargo. Save and reload to resume its return before dismissal.");
-            crew.CommitPayroll(Now);
+            crew.CommitPayroll(Now, false);
             crew.Dismissing = true;
             crew.ReleaseShipment();
             FinishDismissal(crew);
@@ -453,7 +453,7 @@ internal static partial class HaulerRuntime
         if (!crew.IsEmployed) return true;
         if (crew.Dismissing)
         {
-            crew.CommitPayroll(now);
+            crew.CommitPayroll(now, false);
             return true;
         }
         long amount = crew.QuotePayroll(now);
@@ -461,7 +461,7 @@ internal static partial class HaulerRuntime
             .LocalPlayer.Inventory;
         if (amount > inventory.Money || amount > int.MaxValue)
         {
-            crew.CommitPayroll(now);
+            crew.CommitPayroll(now, false);
             crew.ReleaseShipment();
             crew.Status = "Insufficient funds";
             if (crew.Job.Phase is not HaulPhase.Return and not HaulPhase.Faulted)

@@ -38,7 +38,7 @@ internal static class HaulTiming {
     internal static long RoundTrip(int travel, int load, int unload) => 2L * travel + load + unload;
     internal static bool Fits(long now, long cutoff, int travel, int load, int unload) => cutoff > now && RoundTrip(travel, load, unload) < cutoff - now;
     internal static bool Hidden(GreenhouseCrew crew, bool onDuty) => !onDuty || crew.Dismissing || crew.Job.Phase == HaulPhase.Faulted ||
-        (crew.Job.Phase is HaulPhase.ReserveTarget or HaulPhase.ReserveSource or HaulPhase.CommitDelivery or HaulPhase.Backoff) ||
+        (crew.Job.Phase is HaulPhase.ToRestaurant or HaulPhase.ToSupplies or HaulPhase.Unload or HaulPhase.BuySupplies) ||
         ((crew.Job.Phase is HaulPhase.Return or HaulPhase.DepositSupplies) && crew.Job.ReturnDue > 0);
 }
 

@@ -1,0 +1,6 @@
+namespace NivalisUnofficialPatch.Hauling;
+
+internal sealed partial class HaulerIdentity
+{
+    internal static IntPtr PersonPointer(Nivalis.GhostSystem.Ai.AgentGhost agent) => agent?.Person?.Pointer ?? IntPtr.Zero;
+}

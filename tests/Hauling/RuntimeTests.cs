@@ -1,0 +1,115 @@
+using Nivalis;
+using NivalisUnofficialPatch.Hauling;
+using Xunit;
+
+namespace NivalisUnofficialPatch.Tests;
+
+public class RuntimeTests
+{
+    [Fact]
+    public void HiredGardenerHarvestsAndReplantsAndTheHaulerDeliversWhileBothArePaid()
+    {
+        using var world = new RuntimeWorld(money: 100_000);
+        world.Stock(world.Seeds, 2);
+        var hauler = world.Hire(0, WorkerRole.Hauler);
+        var gardener = world.Hire(1, WorkerRole.Gardener);
+
+        RuntimeWorld.Advance(2 * 3600);
+
+        // The gardener harvested the 6 ripe tomatoes and replanted the bed with one stored seed; at the 10:00 departure
+        // the hauler took all 6 to the restaurant (it lacks 10) and came back.
+        Assert.True(world.Bed.Planted && !world.Bed.ReadyForHarvest);
+        Assert.Equal(1, world.Storage.GetItemCount(world.Seeds));
+        Assert.Equal(6, world.Delivered);
+        Assert.Equal(0, world.Storage.GetItemCount(world.Tomato));
+        Assert.Equal((6L, 1L), (hauler.Metrics.Delivered, hauler.Metrics.Trips));
+        Assert.Equal(HaulPhase.Idle, hauler.Job.Phase);
+        Assert.Equal(6f, hauler.Hired.Experience - gardener.Hired.Experience);
+        // Two hours of an eight-hour shift's wage each, taken from the wallet.
+        Assert.InRange(gardener.Metrics.Wages, gardener.PayrollRate / 4 - 1, gardener.PayrollRate / 4);
+        Assert.True(hauler.Metrics.Wages > 0);
+        Assert.Equal(100_000 - hauler.Metrics.Wages - gardener.Metrics.Wages, RuntimeWorld.Player.Inventory.Money);
+    }
+
+    [Fact]
+    public void HiringWaitsForTheGreenhouseWorkersSettingWhichIsFollowedLive()
+    {
+        using var world = new RuntimeWorld();
+        RuntimeWorld.Workers.Value = false;
+        Assert.False(HaulerRuntime.Enabled);
+        var crew = world.Crew(0);
+        var refused = Assert.Throws<InvalidOperationException>(() => HaulerRuntime.Hire(crew, crew.Candidates[0].Id));
+        Assert.Contains("disabled", refused.Message);
+        Assert.False(crew.IsEmployed);
+
+        RuntimeWorld.Workers.Value = true;
+        world.Hire(0, WorkerRole.Hauler);
+        Assert.True(crew.IsEmployed);
+        Assert.Throws<InvalidOperationException>(() => HaulerRuntime.Hire(crew, crew.Candidates[1].Id));
+    }
+
+    [Fact]
+    public void DispatchStatusSaysWhyStoredProduceStays()
+    {
+        using var world = new RuntimeWorld();
+        var crew = world.Hire(0, WorkerRole.Hauler);
+        RuntimeWorld.Advance(300);
+        Assert.Equal("Waiting for stored produce", crew.Status);
+        world.Stock(world.Tomato, 4);
+
+        var options = crew.Options.Copy();
+        options.AllRestaurants = false;
+        HaulerRuntime.ApplyDeliveryOptions(crew, options);
+        RuntimeWorld.Advance(300);
+        Assert.Equal("No selected restaurant is available", crew.Status);
+
+        options.AllRestaurants = true;
+        var storage = world.Restaurant.JointInventory.NormalInventory;
+        storage.NormalCapacity = 0;
+        HaulerRuntime.ApplyDeliveryOptions(crew, options);
+        RuntimeWorld.Advance(300);
+        Assert.Equal("Restaurant storage is full or reserved for other deliveries", crew.Status);
+
+        storage.NormalCapacity = 1000;
+        for (int i = 0; i < 10; i++) storage.TryAdd(new(world.Tomato, 0));
+        HaulerRuntime.ApplyDeliveryOptions(crew, options);
+        RuntimeWorld.Advance(300);
+        Assert.Equal("Selected restaurants have enough of the stored ingredients", crew.Status);
+        Assert.Equal(4, world.Storage.GetItemCount(world.Tomato));
+    }
+
+    [Fact]
+    public void WorkersStopWithoutWagesAndAtTheEndOfTheirShift()
+    {
+        using var world = new RuntimeWorld(money: 100);
+        var crew = world.Hire(0, WorkerRole.Hauler);
+        world.Stock(world.Tomato, 4);
+        RuntimeWorld.Player.Inventory.Money = 0;
+        RuntimeWorld.Advance(2 * 3600);
+        Assert.Equal((0, 0L), (world.Delivered, crew.Metrics.Wages));
+
+        RuntimeWorld.Player.Inventory.Money = 100_000;
+        RuntimeWorld.Advance(5 * 3600);
+        Assert.Equal(4, world.Delivered);
+        Assert.Equal("Off shift · at home", crew.Status);
+        long paid = crew.Metrics.Wages;
+        Assert.True(paid > 0);
+        RuntimeWorld.Advance(3600);
+        Assert.Equal(paid, crew.Metrics.Wages);
+        Assert.Equal(100_000 - paid, RuntimeWorld.Player.Inventory.Money);
+    }
+
+    [Fact]
+    public void DismissalEndsEmploymentAndKeepsTheStoredGoods()
+    {
+        using var world = new RuntimeWorld();
+        var crew = world.Hire(0, WorkerRole.Hauler);
+        world.Stock(world.Tomato, 3);
+        HaulerRuntime.Dismiss(crew);
+        Assert.False(crew.IsEmployed);
+        Assert.Equal("No employee · stored goods retained", crew.Status);
+        Assert.Equal(3, world.Storage.GetItemCount(world.Tomato));
+        world.Hire(0, WorkerRole.Gardener);
+        Assert.Equal(WorkerRole.Gardener, crew.Role);
+    }
+}
