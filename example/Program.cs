@@ -22,6 +22,7 @@ static class Program
             Console.WriteLine("Load() returned; starting behind the game-build check.");
             Plugin.ModLog ??= plugin.Log; // LoadVerified's first line, which runs before the hash check on a real install
             plugin.LoadHooks();
+            Console.WriteLine($"Patched game methods: {HarmonyLib.Harmony.GetAllPatchedMethods().Count()}.");
 
             StandIn.Host.Frames(90);
             Console.WriteLine($"Ran 90 frames. Unload: {(plugin.Unload() ? "done" : "refused while work is pending")}.");

@@ -53,7 +53,6 @@ namespace Nivalis.GhostSystem.Ai
     /// <summary>A person's live state: job, wage, working hours, skills and ghost. Wages are LIM per 8-hour day.</summary>
     public partial class RuntimePersonData : Il2CppSystem.Object
     {
-        public Person Person;
         public bool HasWork, Hireable;
         public object Tasks;
         public Venue WorksAt;
@@ -64,7 +63,7 @@ namespace Nivalis.GhostSystem.Ai
         public DemographicGroup DemographicGroup;
         public int WanderSceneIndex = -1;
         public GhostReference<AgentGhost> MyGhost;
-        public RuntimePersonData(Person person) { Person = person; }
+        public RuntimePersonData(Person person) { }
 
         /// <summary>Minimum (x) and base (y) day wage: 100 LIM plus 50 per level of the person's best skill.</summary>
         public Vector2Int CalculateBaseWage()
@@ -199,11 +198,7 @@ namespace Nivalis.GhostSystem.Ai
     }
 
     /// <summary>A place on a view where an agent stands to do something.</summary>
-    public partial class AISpot : MonoBehaviour
-    {
-        public bool fake;
-        public CharacterTask task;
-    }
+    public partial class AISpot : MonoBehaviour { }
 }
 
 namespace Nivalis.AISpot

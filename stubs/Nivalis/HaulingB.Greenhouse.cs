@@ -17,7 +17,7 @@ namespace Nivalis
         public string Guid = System.Guid.NewGuid().ToString("N");
     }
 
-    public partial class GreenhouseAreaGhost : Ghost
+    public partial class GreenhouseAreaGhost : AreaGhost
     {
         // The plot a placed greenhouse stands on is scene data: it stays with the ghost's id across save and load.
         private static readonly Dictionary<string, Property> plots = new();

@@ -163,7 +163,9 @@ namespace Nivalis
                 }
                 manager?.FlushGhostOperationQueues();
                 TimeOfDayManager.SetTotalGameSeconds(clock);
+                Singleton<PersonDataManager>.Instance?.InitializeProviderData();
                 Singleton<PersonDataManager>.Instance?.Apply(people);
+                Singleton<PersonDataManager>.Instance?.InitializeInternal();
                 if (scene != null) { scene.IsGame = true; scene.IsGameplayInitialized = true; }
             }
             finally

@@ -10,9 +10,8 @@ namespace UnityEngine.AI
 
     public partial class NavMeshPath : Il2CppSystem.Object
     {
-        public Vector3[] corners = [];
         public NavMeshPathStatus status { get; set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { corners = []; status = NavMeshPathStatus.PathInvalid; }
+        public void ClearCorners() => status = NavMeshPathStatus.PathInvalid;
     }
 
     public static partial class NavMesh
@@ -22,7 +21,6 @@ namespace UnityEngine.AI
             path.ClearCorners();
             bool connected = StandIn.Host.NavMeshAreas.Any(a => (areaMask & (1 << a.AreaType)) != 0 && On(a.Area, sourcePosition) && On(a.Area, targetPosition));
             if (!connected) return false;
-            path.corners = [sourcePosition, targetPosition];
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }

@@ -193,7 +193,6 @@ public partial class MenuSaveTests
             GameSceneManager.Instance.StartGame();
             Assert.Empty(HaulerRuntime.Document.Greenhouses);
             saves.Load(slot);
-            Singleton<PersonDataManager>.Instance.InitializeInternal();
             var loaded = HaulerRuntime.Document.Greenhouses[crew.Key];
             Assert.Equal(crew.Employee, loaded.Employee);
             Assert.Equal(crew.Employee, HaulerRuntime.PersonFor(loaded).Guid);

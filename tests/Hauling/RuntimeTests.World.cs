@@ -84,6 +84,14 @@ sealed class RuntimeWorld : IDisposable
         return crew;
     }
 
+    // The player walks into the greenhouse: its scene and view are loaded, and the world can spawn people there.
+    internal void EnterGreenhouse()
+    {
+        GhostManager.Instance.LoadedScene = Scene;
+        Home.LoadedView = root.AddComponent<GreenhouseArea>();
+        root.AddComponent<GhostSystemInitializer>();
+    }
+
     internal void Stock(ItemType item, int count)
     {
         for (int i = 0; i < count; i++) Storage.TryAdd(new ItemInstanceData(item, TimeOfDayManager.GameplayGameDay));

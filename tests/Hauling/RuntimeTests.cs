@@ -1,4 +1,6 @@
 using Nivalis;
+using Nivalis.GhostSystem;
+using Nivalis.GhostSystem.Ai;
 using NivalisUnofficialPatch.Hauling;
 using Xunit;
 
@@ -97,6 +99,48 @@ public class RuntimeTests
         RuntimeWorld.Advance(3600);
         Assert.Equal(paid, crew.Metrics.Wages);
         Assert.Equal(100_000 - paid, RuntimeWorld.Player.Inventory.Money);
+    }
+
+    [Fact]
+    public void AHiredGardenerIsShownWorkingAtTheBedAndTheNativeAiLeavesItAlone()
+    {
+        using var world = new RuntimeWorld();
+        world.EnterGreenhouse();
+        var crew = world.Hire(1, WorkerRole.Gardener);
+        RuntimeWorld.Advance(300);
+        Assert.Equal("Harvesting", crew.Status);
+        StandIn.Host.Frames(10, .1f);
+
+        var agent = HaulerRuntime.Worker(crew);
+        var body = agent.LoadedView.TryCast<Agent>().Character;
+        Assert.Equal(new UnityEngine.Vector3(12, 0, 11.2f), body.ThisTransform.position);
+        Assert.Same(HaulPresentation.GardeningAction, body.state.current);
+        Assert.False(body.Movement.Agent.enabled);
+        var action = agent.CurrentAction;
+        new AgentGhostSimulator().SelectNewAction(agent);
+        Assert.Same(action, agent.CurrentAction);
+
+        HaulerRuntime.Dismiss(crew);
+        Assert.True(body.Movement.Agent.enabled);
+        Assert.False(agent.HasLoadedView);
+    }
+
+    [Fact]
+    public void ANewGameTakesTheHiredWorkersOutOfTheWorld()
+    {
+        using var world = new RuntimeWorld();
+        world.EnterGreenhouse();
+        var crew = world.Hire(0, WorkerRole.Hauler);
+        StandIn.Host.Frames(10, .1f);
+        var agent = HaulerRuntime.Worker(crew);
+        Assert.True(agent.HasLoadedView);
+
+        GameSceneManager.Instance.StartGame();
+
+        Assert.Empty(HaulerRuntime.Document.Greenhouses);
+        Assert.DoesNotContain(agent, GhostManager.Instance._agentGhosts);
+        Assert.DoesNotContain(agent.Person, Singleton<PersonDataManager>.Instance.database.People);
+        Assert.False(agent.HasLoadedView);
     }
 
     [Fact]

@@ -423,13 +423,17 @@ internal static partial class HaulerRuntime
             bool unregistered = false;
             List<Ai.AgentGhost> workers = ghostManager != null ?
                 HaulSpawn.OwnedGhosts(person, ghostManager) : new();
+            cleanup.Add("Hauler worker removal", () =>
+            {
+                if (ghostManager != null) HaulSpawn.Forget(person, ghostManager, workers);
+            });
             cleanup.Add("Hauler person unregister", () =>
             {
                 if (!unregistered && manager != null)
                     manager.UnregisterPerson(person);
             });
             cleanup.Add("Hauler owned person destruction",
-                () => UnityEngine.Object.Destroy(person));
+                () => { UnityEngine.Object.Destroy(person); ownedPointers.Remove(pointer); });
             cleanup.Add("Hauler owned priority destruction",
                 () => UnityEngine.Object.Destroy(actions));
         }
