@@ -89,7 +89,7 @@ internal static class PurchasingPatches
         }
         var signal = Plugin.Balanced ? SupplierSelectionPatch.ReadDemand(scope) : default;
         double weight = Plugin.Balanced ? Plugin.SupplierDistanceWeight : 0;
-        LogRanking(round.Snapshot, offers, vendors, policy, weight);
+        LogRanking(round.Snapshot, offers, vendors, policy, weight * (1 + 3 * Math.Clamp(signal.Urgency, 0, 1)));
         var plan = Plan(share, int.MaxValue);
         // One complete batch may borrow another restaurant's share within the hard limits.
         if (plan.Purchases.Length == 0 && borrow > share) { plan = Plan(borrow, 1); share = borrow; }
@@ -176,11 +176,12 @@ internal static class PurchasingPatches
         {
             if (rankingLogged && !Plugin.LogSupplierDecisions) return;
             rankingLogged = true;
+            double most = Math.Max(1, group.Max(offer => offer.Stock));
             var ranked = group.OrderBy(offer => policy.Suppliers switch
             {
                 SupplierPreference.Cheapest => offer.Price,
                 SupplierPreference.Nearby => offer.Hops,
-                _ => offer.Price * (1 + weight * offer.Hops)
+                _ => offer.Price * (1 + weight * offer.Hops) * (1 + 0.25 * (1 - offer.Stock / most))
             }).ThenBy(offer => offer.Price);
             Plugin.ModLog.LogInfo($"Manager suppliers for {snapshot.Items[group.Key].Name} ({policy.Suppliers}): "
                 + string.Join("; ", ranked.Select(offer => $"{vendors[offer.Vendor].VendorName} {ManagerMoney.Format(offer.Price)} LIM, {offer.Hops} districts, {offer.Stock} in stock")));

@@ -104,7 +104,7 @@ namespace NivalisUnofficialPatch.Hauling
                 if (!__result) return;
                 try
                 {
-                    if (HaulerRuntime.PersistenceState != HaulPersistenceState.None) HaulerRuntime.Snapshot();
+                    if (HaulerRuntime.PersistenceState != HaulPersistenceState.Unresolved) HaulerRuntime.Snapshot();
                     HaulRevisionStore.Save(Native(saveName), Companion(saveName), HaulerRuntime.Document);
                 }
                 catch (Exception exception)

@@ -83,7 +83,7 @@ internal static class SaveRecovery
     {
         if (active!=null || GameSceneManager.InstanceExist() && GameSceneManager.Instance.IsGameplayInitialized) throw new InvalidOperationException("Start prepared recovery from main-menu Settings, before entering gameplay.");
         var request=RecoveryFiles.Read(Path.Combine(folder,"request.json"));
-        if(RecoveryFiles.Read(Path.Combine(folder,"journal.json")).State!="Prepared") throw new InvalidOperationException("Recovery was already started. Its journal must be recovered explicitly.");
+        var journal=Path.Combine(folder,"journal.json"); if(File.Exists(journal) && RecoveryFiles.Read(journal).State!="Prepared") throw new InvalidOperationException("Recovery was already started. Its journal must be recovered explicitly.");
         RecoveryFiles.ValidateCapture(folder,request,false);
         if(request.Companions.Values.Contains("city"))
         {

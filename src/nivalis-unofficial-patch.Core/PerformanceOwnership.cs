@@ -66,7 +66,7 @@ internal sealed class PerformanceOwnership : IDisposable
                 if (peerSwitches[i].Value) Requested[i].Value = PerformanceOwner.OtherMod;
             }
             state = new State();
-            File.Delete(statePath);
+            if (File.Exists(statePath)) File.Delete(statePath);
             Restore.Value = false;
             changedOwn = true;
             peer.Save();

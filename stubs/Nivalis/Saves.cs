@@ -286,10 +286,7 @@ namespace Nivalis.Localization
         public string Text = "";
     }
 
-    public partial class LocObjRef<T> : Il2CppSystem.Object
-    {
-        public string Guid = "";
-    }
+    public partial class LocObjRef<T> : Il2CppSystem.Object { }
 
     public partial class LocObjectsDB : ScriptableObject
     {

@@ -11,9 +11,7 @@ namespace UnityEngine.AI
     public partial struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
         public bool hit { get; set; }
-        public int mask { get; set; }
     }
 
     public static partial class NavMesh
@@ -38,7 +36,7 @@ namespace UnityEngine.AI
                 float distance = Vector3.Distance(source, point);
                 if (distance > maxDistance || distance >= best) continue;
                 best = distance;
-                hit = new NavMeshHit { position = point, distance = distance, hit = true, mask = 1 << areaType };
+                hit = new NavMeshHit { position = point, hit = true };
             }
             return hit.hit;
         }

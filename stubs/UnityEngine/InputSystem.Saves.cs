@@ -22,7 +22,6 @@ namespace UnityEngine.InputSystem
         public string path { get => m_Path; set => m_Path = value; }
         public string overridePath { get => m_OverridePath; set => m_OverridePath = value; }
         public string action { get => m_Action; set => m_Action = value; }
-        public string groups { get => m_Groups; set => m_Groups = value; }
         public string effectivePath => string.IsNullOrEmpty(m_OverridePath) ? m_Path : m_OverridePath;
     }
 
@@ -33,8 +32,6 @@ namespace UnityEngine.InputSystem
         internal InputActionMap map;
         private bool enabledSelf;
         public string name => m_Name;
-        public InputActionType type => m_Type;
-        public InputActionMap actionMap => map;
         public bool enabled => enabledSelf && map != null;
         public InputBinding[] bindings => map == null ? [] : map.m_Bindings.Where(b => b.action == m_Name).ToArray();
         public void Enable() => enabledSelf = true;
@@ -48,13 +45,10 @@ namespace UnityEngine.InputSystem
         public Il2CppReferenceArray<InputBinding> m_Bindings = new(0);
         internal readonly List<InputAction> m_Actions = new();
         internal InputActionAsset asset;
-        public InputActionMap() { }
         public InputActionMap(string name) { m_Name = name; }
         public string name => m_Name;
-        public InputAction[] actions => m_Actions.ToArray();
         public bool enabled => m_Actions.Any(a => a.enabled);
         public void Enable() { foreach (var action in m_Actions) action.Enable(); }
-        public void Disable() { foreach (var action in m_Actions) action.Disable(); }
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false) =>
             m_Actions.FirstOrDefault(a => string.Equals(a.m_Name, actionNameOrId, StringComparison.OrdinalIgnoreCase) || a.m_Id == actionNameOrId)
             ?? (throwIfNotFound ? throw new ArgumentException($"No action '{actionNameOrId}' in map '{m_Name}'") : null);

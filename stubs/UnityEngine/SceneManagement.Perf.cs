@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.SceneManagement (Scene, SceneManager) and GameObject.scene, used by the rendering
 // optimizations and the runtime scheduler. One scene is loaded and active from the start; CreateScene adds one.
-// A root GameObject belongs to the scene it was moved to, else to the active scene.
+// A GameObject belongs to the active scene.
 using System.Collections.Generic;
 using System;
 using System.Linq;
@@ -26,21 +26,18 @@ namespace UnityEngine.SceneManagement
     {
         internal sealed class Entry { internal int Handle; internal string Name; internal bool Loaded = true; }
         private static readonly List<Entry> scenes = [new Entry { Handle = 1, Name = "Stand-in" }];
-        internal static readonly Dictionary<GameObject, int> moved = new(ReferenceEqualityComparer.Instance);
         private static Entry active = scenes[0];
 
         internal static Entry Find(int handle) => scenes.FirstOrDefault(s => s.Handle == handle);
         public static int sceneCount => scenes.Count;
         public static Scene GetSceneAt(int index) => new(scenes[index].Handle);
         public static Scene GetActiveScene() => new(active.Handle);
-        public static bool SetActiveScene(Scene scene) { var entry = Find(scene.handle); if (entry == null || !entry.Loaded) return false; active = entry; return true; }
         public static Scene CreateScene(string sceneName)
         {
             var entry = new Entry { Handle = scenes.Max(s => s.Handle) + 1, Name = sceneName };
             scenes.Add(entry);
             return new Scene(entry.Handle);
         }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) => moved[go] = scene.handle;
     }
 }
 
@@ -48,13 +45,6 @@ namespace UnityEngine
 {
     public partial class GameObject
     {
-        public Scene scene
-        {
-            get
-            {
-                var root = transform.root.gameObject;
-                return SceneManager.moved.TryGetValue(root, out var handle) ? new Scene(handle) : SceneManager.GetActiveScene();
-            }
-        }
+        public Scene scene => SceneManager.GetActiveScene();
     }
 }

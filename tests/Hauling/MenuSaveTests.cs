@@ -131,6 +131,18 @@ public partial class MenuSaveTests
         Click(staff, "Hauler.APPLY");
         Assert.Equal(180, crew.Options.DeliveryMinutes);
 
+        // A gardener hired into the next slot; its gardening page edits the greenhouse's policy.
+        Click(staff, "Hauler.BACK TO STAFF");
+        Click(Find(staff, "StaffSlot1"), "Hire");
+        Click(staff, "Hauler.ROLE: HAULER");
+        Find(staff, "Greenhouse.Candidate").GetComponentInChildren<Toggle>().isOn = true;
+        Click(staff, "Hauler.HIRE");
+        Assert.Equal(WorkerRole.Gardener, menu.World.Crew(1).Role);
+        Click(Find(staff, "StaffSlot1"), "Hauler.GARDENING");
+        Click(Find(staff, "Manage temperature and humidity"), "Hauler.OFF");
+        Click(staff, "Hauler.APPLY");
+        Assert.True(crew.Gardening.AutomaticClimate);
+
         // Storage: one tomato from the backpack into greenhouse storage.
         var backpack = RuntimeWorld.Player.Inventory.Items;
         backpack.TryAdd(new ItemInstanceData(menu.World.Tomato, TimeOfDayManager.GameplayGameDay));
@@ -184,10 +196,12 @@ public partial class MenuSaveTests
         var saved = GhostManager.Instance.Ghosts.ToArray().Select(g => g.Id).ToHashSet();
         try
         {
-            var crew = world.Hire(0, WorkerRole.Hauler);
+            // Stored goods alone, without a worker, are already kept in the companion.
             world.Stock(world.Tomato, 3);
             Assert.True(saves.Save(slot, false));
             Assert.True(File.Exists(Companion(slot)));
+            var crew = world.Hire(0, WorkerRole.Hauler);
+            Assert.True(saves.Save(slot, false));
 
             // A new game forgets the crew; loading the slot brings it back with its stored goods.
             GameSceneManager.Instance.StartGame();

@@ -88,7 +88,8 @@ sealed class RuntimeWorld : IDisposable
     internal void EnterGreenhouse()
     {
         GhostManager.Instance.LoadedScene = Scene;
-        Home.LoadedView = root.AddComponent<GreenhouseArea>();
+        var area = root.AddComponent<GreenhouseArea>();
+        (Home.LoadedView, area.MyGhost) = (area, Home);
         root.AddComponent<GhostSystemInitializer>();
     }
 

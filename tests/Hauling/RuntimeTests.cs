@@ -1,6 +1,9 @@
 using Nivalis;
 using Nivalis.GhostSystem;
 using Nivalis.GhostSystem.Ai;
+using Nivalis.Economy;
+using Nivalis.InventorySystem;
+using Nivalis.Player;
 using NivalisUnofficialPatch.Hauling;
 using Xunit;
 
@@ -9,28 +12,33 @@ namespace NivalisUnofficialPatch.Tests;
 public class RuntimeTests
 {
     [Fact]
-    public void HiredGardenerHarvestsAndReplantsAndTheHaulerDeliversWhileBothArePaid()
+    public void GardenerHarvestsBuysSeedsAndReplantsWhileTheHaulerDeliversAndBothArePaid()
     {
         using var world = new RuntimeWorld(money: 100_000);
-        world.Stock(world.Seeds, 2);
+        var shop = new Vendor { VendorName = "Seed shop", Location = new VendorLocation { Location = new WorldLocation { SceneIndex = 7 } } };
+        shop.Prices[world.Seeds] = 40;
+        for (int i = 0; i < 3; i++) shop.Container.TryAdd(new ItemInstanceData(world.Seeds, 0));
+        Singleton<EconomyManager>.Instance.Vendors.Add(shop);
         var hauler = world.Hire(0, WorkerRole.Hauler);
         var gardener = world.Hire(1, WorkerRole.Gardener);
 
         RuntimeWorld.Advance(2 * 3600);
+        Singleton<EconomyManager>.Instance.Vendors.Remove(shop);
 
-        // The gardener harvested the 6 ripe tomatoes and replanted the bed with one stored seed; at the 10:00 departure
-        // the hauler took all 6 to the restaurant (it lacks 10) and came back.
+        // The gardener harvested the 6 ripe tomatoes, bought a seed in the greenhouse's district, replanted the bed with it
+        // and bought one more for the next replanting; at the 10:00 departure the hauler took all 6 to the restaurant (it
+        // lacks 10) and came back.
         Assert.True(world.Bed.Planted && !world.Bed.ReadyForHarvest);
-        Assert.Equal(1, world.Storage.GetItemCount(world.Seeds));
+        Assert.Equal((1, 1), (world.Storage.GetItemCount(world.Seeds), shop.Container.ItemCount));
         Assert.Equal(6, world.Delivered);
         Assert.Equal(0, world.Storage.GetItemCount(world.Tomato));
         Assert.Equal((6L, 1L), (hauler.Metrics.Delivered, hauler.Metrics.Trips));
         Assert.Equal(HaulPhase.Idle, hauler.Job.Phase);
         Assert.Equal(6f, hauler.Hired.Experience - gardener.Hired.Experience);
-        // Two hours of an eight-hour shift's wage each, taken from the wallet.
+        // Two hours of an eight-hour shift's wage each, and the seeds, taken from the wallet.
         Assert.InRange(gardener.Metrics.Wages, gardener.PayrollRate / 4 - 1, gardener.PayrollRate / 4);
         Assert.True(hauler.Metrics.Wages > 0);
-        Assert.Equal(100_000 - hauler.Metrics.Wages - gardener.Metrics.Wages, RuntimeWorld.Player.Inventory.Money);
+        Assert.Equal(100_000 - hauler.Metrics.Wages - gardener.Metrics.Wages - 2 * 40, RuntimeWorld.Player.Inventory.Money);
     }
 
     [Fact]
@@ -102,7 +110,7 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void AHiredGardenerIsShownWorkingAtTheBedAndTheNativeAiLeavesItAlone()
+    public void AHiredGardenerIsShownWorkingAtTheBedPassesTheDoorAndTheNativeAiLeavesItAlone()
     {
         using var world = new RuntimeWorld();
         world.EnterGreenhouse();
@@ -119,6 +127,18 @@ public class RuntimeTests
         var action = agent.CurrentAction;
         new AgentGhostSimulator().SelectNewAction(agent);
         Assert.Same(action, agent.CurrentAction);
+
+        // The greenhouse door stays open while the gardener stands in its doorway, and closes once it has passed.
+        var area = world.Home.LoadedView.TryCast<GreenhouseArea>();
+        var door = area.gameObject.AddComponent<GreenhouseDoor>();
+        var collider = body.gameObject.AddComponent<UnityEngine.Collider>();
+        (door.greenhouseArea, door.Opened) = (area, true);
+        door.OnTriggerEnter(collider);
+        door.Opened = false;
+        Assert.True(door.Opened);
+        door.OnTriggerExit(collider);
+        door.Opened = false;
+        Assert.False(door.Opened);
 
         HaulerRuntime.Dismiss(crew);
         Assert.True(body.Movement.Agent.enabled);

@@ -1,4 +1,5 @@
 using Nivalis;
+using Nivalis.Player;
 using NivalisUnofficialPatch.Core;
 using Xunit;
 
@@ -39,6 +40,23 @@ public class ManagerPurchasingTests
         Assert.Equal(10, world.Stored);
         Assert.Equal((40, 50), (near.Container.GetItemCount(world.Tomato), far.Container.GetItemCount(world.Tomato)));
         Assert.Equal(5000 - 1100, ManagerWorld.Player.Inventory.Money);
+    }
+
+    [Fact]
+    public void BalancedSuppliersFavourTheNearerOneOnASalesSpike()
+    {
+        using var world = new ManagerWorld(money: 5000);
+        var near = world.Supplier("Corner shop", price: 120, scene: 1);
+        var far = world.Supplier("Wholesale", price: 100, scene: 2);
+
+        // At the base distance weight 0.10 the supplier one district away ranks first (110 against 120) ...
+        world.Ghost.BuyIngredients(100_000f);
+        Assert.Equal((50, 40), (near.Container.GetItemCount(world.Tomato), far.Container.GetItemCount(world.Tomato)));
+        // ... until eight meals sold just now raise it fourfold: the nearer supplier wins.
+        world.Ghost.Receipts.ReceiptsLookup.Receipts.Add(new RestaurantReceipt { Count = 8, Meal = world.Pasta, Time = new GameTime { TotalGameSeconds = TimeOfDayManager.TotalGameSeconds } });
+        world.Ghost.SupplyTargets[world.Pasta] = 20;
+        world.Ghost.BuyIngredients(100_000f);
+        Assert.Equal((40, 40), (near.Container.GetItemCount(world.Tomato), far.Container.GetItemCount(world.Tomato)));
     }
 
     [Fact]

@@ -90,6 +90,10 @@ public class PerfRenderingTests
         Walk();
         Assert.Equal(new[] { .5f, .2f / .95f, .05f }, group.GetLODs().Select(l => l.screenRelativeTransitionHeight));
         Assert.True(hair.DistanceDisable_Active);
+        RenderingOptions.DetailStrength.Value = 2f;
+        Walk();
+        Assert.Equal(.2f / .9f, group.GetLODs()[1].screenRelativeTransitionHeight, 5);
+        RenderingOptions.DetailStrength.Value = 1f;
         RenderingOptions.BalancedDetail.Value = false;
         Host.Frame();
         Assert.Equal(new[] { .5f, .2f, .05f }, group.GetLODs().Select(l => l.screenRelativeTransitionHeight));

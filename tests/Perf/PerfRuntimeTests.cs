@@ -1,3 +1,4 @@
+using BepInEx.Configuration;
 using Nivalis;
 using Nivalis.CraftingSystem;
 using Nivalis.GhostSystem;
@@ -81,6 +82,23 @@ public class PerfRuntimeTests
         Assert.True(sky.enabled);
         Destroy(sky);
         Host.Frame();
+    }
+
+    [Fact]
+    public void RuntimeCountersAreLoggedOnceAMinuteWhileTheSettingIsOn()
+    {
+        PluginHost.Start();
+        var setting = (ConfigEntry<bool>)PluginHost.Config[new ConfigDefinition("Performance", "LogRuntimeOptimizationCounters")];
+        int Logged() => PluginHost.Log.Count(line => line.Contains("Runtime optimization counters"));
+        Host.Frame(60f);
+        int logged = Logged();
+        Host.Frames(30);
+        setting.Value = false;
+        Host.Frame(60f);
+        Assert.Equal(logged, Logged());
+        setting.Value = true;
+        Host.Frame();
+        Assert.Equal(logged + 1, Logged());
     }
 
     [Fact]

@@ -19,11 +19,12 @@ public class SavesLoadRecoveryTests
     static void OtherModLoad(string saveName) => otherModLoads++;
 
     [Fact]
-    public void ALoadWhoseCompanionIsCorruptIsRefusedWithANoticeAndOtherModsCallbacksAreHeld()
+    public void ACorruptCompanionOrAnUnfinishedRecoveryRefusesTheLoadWithANoticeAndHoldsOtherModsCallbacks()
     {
         using var world = new SavesWorld();
         string slot = "admission-" + Guid.NewGuid().ToString("N")[..8];
         var other = new Harmony("saves.tests.othermod");
+        string unfinished = Path.Combine(Paths.ConfigPath, "NivalisUnofficialPatch", "Recovery", Guid.NewGuid().ToString("N"));
         try
         {
             long saved = TimeOfDayManager.TotalGameSeconds;
@@ -44,6 +45,13 @@ public class SavesLoadRecoveryTests
 
             Assert.True(world.Saves.Save(slot, false));
             world.Clock.AddTime(100);
+            RecoveryFiles.Write(Path.Combine(unfinished, "journal.json"), new RecoveryGeneration { Id = Path.GetFileName(unfinished), SourceSlot = slot,
+                TargetSlot = "Recovered " + slot, NativeHash = RecoveryFiles.Hash(SavesWorld.SlotFile(slot)), State = "Failed" });
+            var menu = new GameObject("Main menu").AddComponent<MainMenuUI>();
+            menu.ContinueGameRequest();
+            UnityEngine.Object.DestroyImmediate(menu.gameObject);
+            Assert.Equal(3, world.Shown("Load unavailable").Count);
+            Directory.Delete(unfinished, true);
             world.Saves.Load(slot);
             Assert.Equal(saved + 300, TimeOfDayManager.TotalGameSeconds);
             Assert.Equal(1, otherModLoads);
@@ -52,6 +60,7 @@ public class SavesLoadRecoveryTests
         {
             other.UnpatchAll(other.Id);
             SavesWorld.DeleteSlot(slot);
+            if (Directory.Exists(unfinished)) Directory.Delete(unfinished, true);
         }
     }
 
@@ -101,7 +110,6 @@ public class SavesLoadRecoveryTests
                 Workers = { [retired.Guid] = Guid.NewGuid().ToString() },
             };
             RecoveryFiles.Write(Path.Combine(folder, "request.json"), request);
-            RecoveryFiles.Write(Path.Combine(folder, "journal.json"), request);
             world.Scene.IsGameplayInitialized = false;
 
             SaveRecovery.Actions().Single(a => a.Title == "Recover prepared save: " + source).Run();
