@@ -29,11 +29,7 @@ internal static class RecoveryFiles
         File.Move(path + ".tmp", path, true);
     }
 
-    internal static string Hash(string file)
-    {
-        using FileStream stream = File.OpenRead(file);
-        return Convert.ToHexString(SHA256.HashData(stream));
-    }
+    internal static string Hash(string file) => NivalisUnofficialPatch.Hauling.HaulRevisionStore.Hash(file);
 
     internal static bool IsHash(string value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
 

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace NivalisUnofficialPatch.Core;
@@ -34,8 +33,7 @@ internal sealed class ManagerPolicyDocument
 /// <summary>Manager companion files bound to a native save revision.</summary>
 internal static class ManagerPolicyStore
 {
-    internal static string Hash(string path)
-    { using var stream = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(stream)); }
+    internal static string Hash(string path) => Hauling.HaulRevisionStore.Hash(path);
 
     /// <summary>Reads a slot's companion; null when the slot never had one. A missing required, malformed or unbound companion throws.</summary>
     internal static ManagerPolicyDocument Load(string native, string companion)
