@@ -155,7 +155,8 @@ internal static partial class HaulerRuntime
                      .GroupBy(item => item.Type.Guid).OrderBy(g => g.Key, StringComparer.Ordinal))
         {
             var crop = group.First().Type;
-            var claimed = Document.Greenhouses.Values.Where(state => HaulReservations.Active(state, Now)).Sum(state => state.Job.Reserved);
+            var claimed = Document.Greenhouses.Values.Where(state => state.Greenhouse == crew.Greenhouse && state.Job.Crop == crop.Guid
+                && HaulReservations.Active(state, Now)).Sum(state => state.Job.Reserved);
             var quantity = (int)Math.Max(0, inventory.Available(crop) - claimed - PlantingReserve(crew.Greenhouse, crop.Guid));
             if (quantity == 0) continue;
             usable = true;

@@ -15,14 +15,15 @@ using UnityEngine;
 namespace NivalisUnofficialPatch.Tests;
 
 // A new game at 09:00 with "Greenhouse workers" on: a player-owned greenhouse (scene 7) with one bed of ripe tomatoes
-// (6 a harvest) and two wander points, and a player-owned restaurant (scene 1) serving pasta (tomatoes, supply target 10).
+// (6 a harvest) and two wander points, and a player-owned restaurant (scene 1) serving pasta (tomatoes) and salad (lettuce),
+// supply target 10 each.
 sealed class RuntimeWorld : IDisposable
 {
     const int Scene = 7;
     readonly GameObject root = new("RuntimeWorld");
     readonly List<Ghost> ghosts = [];
     readonly List<Person> people = [];
-    internal readonly ItemType Tomato = Item("Tomato"), Seeds = Item("Tomato seeds"), Pasta = Item("Pasta");
+    internal readonly ItemType Tomato = Item("Tomato"), Seeds = Item("Tomato seeds"), Pasta = Item("Pasta"), Lettuce = Item("Lettuce"), Salad = Item("Salad");
     internal readonly GreenhouseAreaGhost Home = new() { SceneIndex = Scene, Position = new Vector3(10, 0, 10) };
     internal readonly GreenhouseModuleGhost Bed = new() { SceneIndex = Scene, Position = new Vector3(12, 0, 10), Yield = 6 };
     internal readonly Venue Venue = new() { Name = "Greenhouse Grill", PlayerOwned = true };
@@ -33,7 +34,7 @@ sealed class RuntimeWorld : IDisposable
         PluginHost.Start();
         Ensure<PlayerManager>();
         Tomato._seeds = Seeds;
-        foreach (var item in new[] { Tomato, Seeds, Pasta }) Ensure<ItemDatabase>().Items.Add(item);
+        foreach (var item in new[] { Tomato, Seeds, Pasta, Lettuce, Salad }) Ensure<ItemDatabase>().Items.Add(item);
         Ensure<GhostManager>().LoadedScene = -1;
         Ensure<GameSceneManager>().IsGameplayInitialized = true;
         Ensure<TimeOfDayManager>(); Ensure<TravelUnlockManager>(); Ensure<EconomyManager>(); Ensure<GreenhouseManager>();
@@ -59,7 +60,8 @@ sealed class RuntimeWorld : IDisposable
         Restaurant = new VenueAreaGhost { Venue = Venue, SceneIndex = 1 };
         Venue.Ghost = Restaurant;
         Restaurant._cookableRecipes.Add(new IRecipe { Inputs = new[] { new RecipeInput { DefaultItem = Tomato, Amount = 2 } }, Output = new ItemTypeAmount { type = Pasta, amount = 1 } });
-        Restaurant.SupplyTargets[Pasta] = 10;
+        Restaurant._cookableRecipes.Add(new IRecipe { Inputs = new[] { new RecipeInput { DefaultItem = Lettuce, Amount = 1 } }, Output = new ItemTypeAmount { type = Salad, amount = 1 } });
+        Restaurant.SupplyTargets[Pasta] = Restaurant.SupplyTargets[Salad] = 10;
         foreach (Ghost ghost in new Ghost[] { Home, Bed, near, far, Restaurant }) { GhostManager.Instance.RegisterGhostImmediate(ghost); ghosts.Add(ghost); }
         Player.OwnedProperties.Add(Home.Property);
         Player.OwnedVenues.Add(Venue);
@@ -126,7 +128,7 @@ sealed class RuntimeWorld : IDisposable
         foreach (var person in people) Singleton<PersonDataManager>.Instance.database.People.Remove(person);
         Player.OwnedProperties.Remove(Home.Property);
         Player.OwnedVenues.Remove(Venue);
-        foreach (var item in new[] { Tomato, Seeds, Pasta }) Singleton<ItemDatabase>.Instance.Items.Remove(item);
+        foreach (var item in new[] { Tomato, Seeds, Pasta, Lettuce, Salad }) Singleton<ItemDatabase>.Instance.Items.Remove(item);
         UnityEngine.Object.DestroyImmediate(root);
     }
 }

@@ -67,9 +67,15 @@ public class RuntimeTests
         Assert.Equal("Waiting for stored produce", crew.Status);
         world.Stock(world.Tomato, 4);
 
+        // The options are applied to this greenhouse's haulers only.
+        var other = new GreenhouseAreaGhost();
+        RuntimeWorld.Player.OwnedProperties.Add(other.Property);
+        var neighbour = HaulerRuntime.For(other);
         var options = crew.Options.Copy();
         options.AllRestaurants = false;
         HaulerRuntime.ApplyDeliveryOptions(crew, options);
+        RuntimeWorld.Player.OwnedProperties.Remove(other.Property);
+        Assert.True(neighbour.Options.AllRestaurants);
         RuntimeWorld.Advance(300);
         Assert.Equal("No selected restaurant is available", crew.Status);
 
@@ -86,6 +92,20 @@ public class RuntimeTests
         RuntimeWorld.Advance(300);
         Assert.Equal("Selected restaurants have enough of the stored ingredients", crew.Status);
         Assert.Equal(4, world.Storage.GetItemCount(world.Tomato));
+    }
+
+    [Fact]
+    public void AHaulersReservationHoldsBackOnlyItsOwnCrop()
+    {
+        using var world = new RuntimeWorld();
+        world.Stock(world.Tomato, 6);
+        world.Stock(world.Lettuce, 4);
+        var loading = world.Hire(0, WorkerRole.Hauler);
+        loading.Job = new HaulJob { Phase = HaulPhase.Load, Crop = world.Tomato.Guid, Reserved = 6, Deadline = long.MaxValue, StageDue = long.MaxValue };
+        var second = world.Hire(1, WorkerRole.Hauler);
+        RuntimeWorld.Advance(2 * 3600);
+        Assert.Equal((4, 0), (world.Restaurant.JointInventory.GetItemCount(world.Lettuce), world.Delivered));
+        Assert.Equal(4L, second.Metrics.Delivered);
     }
 
     [Fact]

@@ -50,7 +50,7 @@ internal static partial class HaulerRuntime
     {
         if (StorageError != null) throw new InvalidOperationException(StorageError);
         options.Validate();
-        foreach (var (crew, proposed) in Document.Greenhouses.Values.Select(c => (c, c.Options.WithDeliveryPolicy(options))).ToArray())
+        foreach (var (crew, proposed) in Document.Greenhouses.Values.Where(c => c.Greenhouse == owner.Greenhouse).Select(c => (c, c.Options.WithDeliveryPolicy(options))).ToArray())
         {
             crew.Options = proposed;
             if (crew.Role == WorkerRole.Hauler && crew.Job.RouteAttempts >= 8 && crew.Job.Phase != HaulPhase.Faulted)
