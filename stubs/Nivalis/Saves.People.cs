@@ -88,14 +88,15 @@ namespace Nivalis.GhostSystem.Ai
 
     public partial class PersonDataManager
     {
-        /// <summary>A loaded people packet: the saved people stay (new ones are made), the others leave; each gets its ghost.</summary>
+        /// <summary>A loaded people packet: the saved people it holds stay and get their ghost; an entry whose person it doesn't
+        /// hold is skipped (its ghost keeps no person); the others leave.</summary>
         public void Apply(PersonDataManagerSave save)
         {
             var known = database.People.ToArray().ToDictionary(p => p.Guid);
             database.People.Clear();
             foreach (var entry in save.Persons)
             {
-                if (!known.TryGetValue(entry.Item2.PersonGuid, out var person)) person = new Person { Guid = entry.Item2.PersonGuid };
+                if (!known.TryGetValue(entry.Item2.PersonGuid, out var person)) continue;
                 if (person.RuntimeData == null) person.InitializeRuntimeData();
                 var ghost = GhostManager.Instance.GetGhostByViewId(entry.Item2.Ghost.ReferencedId) as AgentGhost;
                 person.RuntimeData.MyGhost = new GhostReference<AgentGhost> { Value = ghost };

@@ -212,6 +212,14 @@ public partial class MenuSaveTests
             Assert.Equal(crew.Employee, HaulerRuntime.PersonFor(loaded).Guid);
             Assert.Equal(3, world.Storage.ItemCount);
 
+            // A copy loaded without its companion has no crew; the crew's own slot still loads after it.
+            Assert.True(saves.Save(slot + "-bare", false));
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Companion(slot)), Path.GetFileName(Companion(slot + "-bare")) + "*")) File.Delete(file);
+            saves.Load(slot + "-bare");
+            Assert.Empty(HaulerRuntime.Document.Greenhouses);
+            saves.Load(slot);
+            Assert.Equal(crew.Employee, HaulerRuntime.PersonFor(HaulerRuntime.Document.Greenhouses[crew.Key]).Guid);
+
             // A companion of another revision stops the load before the game's own load runs.
             File.WriteAllText(Companion(slot), File.ReadAllText(Companion(slot)).Replace(HaulRevisionStore.Hash(Path.Combine(Application.persistentDataPath, slot + ".sav")), "0"));
             RuntimeWorld.Advance(3600);
@@ -226,8 +234,11 @@ public partial class MenuSaveTests
             foreach (var ghost in GhostManager.Instance.Ghosts.ToArray().Where(g => saved.Contains(g.Id) || g is AgentGhost))
             { GhostManager.Instance.Ghosts.Remove(ghost); GhostManager.Instance._ghostsDictionary.Remove(ghost.Id); GhostManager.Instance._agentGhosts.Remove(ghost as AgentGhost); }
             if (host != null) UnityEngine.Object.DestroyImmediate(host);
-            File.Delete(Path.Combine(Application.persistentDataPath, slot + ".sav"));
-            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Companion(slot)), Path.GetFileName(Companion(slot)) + "*")) File.Delete(file);
+            foreach (var name in new[] { slot, slot + "-bare" })
+            {
+                File.Delete(Path.Combine(Application.persistentDataPath, name + ".sav"));
+                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Companion(name)), Path.GetFileName(Companion(name)) + "*")) File.Delete(file);
+            }
         }
     }
 }
