@@ -186,6 +186,10 @@ namespace UnityEngine.UI
             }
         }
 
+        // As in Unity: an enabled toggle joins its group, a disabled one leaves it.
+        protected void OnEnable() => group = toggleGroup;
+        protected void OnDisable() => toggleGroup?.UnregisterToggle(this);
+
         private void Set(bool value, bool sendCallback)
         {
             if (on == value) return;

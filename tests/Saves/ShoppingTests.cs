@@ -177,6 +177,10 @@ public class SavesShoppingTests
             sorting.sortingDropdown.value = 3;
             shop.vendorItems.Refresh();
             Assert.Equal(["Painting@0", "Lamp@1", "Vase@2"], Rows());
+
+            // Another category tab turns DECORATIONS off.
+            filtering.furnitureToggle.isOn = true;
+            Assert.False(decorations.isOn);
         }
         finally { UnityEngine.Object.DestroyImmediate(window); }
     }
