@@ -57,6 +57,8 @@ internal sealed class PerformanceOwnership : IDisposable
             }
             changedOwn = true;
         }
+        // What the peer loaded with runs until a restart, whatever the restore below gives back.
+        for (int i = 0; i < PeerSections.Length; i++) peerRunning[i] = peerSwitches[i]?.Value == true;
         if (Restore.Value && Supported)
         {
             for (int i = 0; i < PeerSections.Length; i++)
@@ -78,10 +80,10 @@ internal sealed class PerformanceOwnership : IDisposable
         {
             Startup[i] = Requested[i].Value;
             if (peerSwitches[i] == null) continue;
-            peerRunning[i] = peerSwitches[i].Value;
+            bool current = peerSwitches[i].Value;
             bool wanted = Startup[i] == PerformanceOwner.OtherMod;
-            if (peerRunning[i] == wanted) continue;
-            state.Original.TryAdd(PeerSections[i], peerRunning[i]);
+            if (current == wanted) continue;
+            state.Original.TryAdd(PeerSections[i], current);
             state.Set[PeerSections[i]] = wanted;
             changedPeer = true;
         }

@@ -73,6 +73,8 @@ public sealed class PerformanceOwnershipTests : IDisposable
         (session, own, peer) = Start(true);
         Assert.All(Features, feature => Assert.True(PeerSwitch(peer, feature)));
         Assert.All(Features, feature => Assert.Equal(PerformanceOwner.OtherMod, session.Startup[(int)feature]));
+        // The peer loaded with the sky switch off, so it runs it only after a restart.
+        Assert.Equal("Nivalis Performance Fix after restart", session.Status(PerformanceFeature.SkyCamera, null));
         Assert.False(session.Restore.Value);
         Assert.False(File.Exists(State));
         Assert.Empty(warnings);
