@@ -254,10 +254,11 @@ namespace Nivalis
         public void CancelAction() => state.current = null;
     }
 
-    /// <summary>What the character is doing now.</summary>
-    public partial class CharacterState : Il2CppSystem.Object
+    /// <summary>What the character is doing now; each instance has its own.</summary>
+    public partial class CharacterState : Il2CppSystem.Object, UnityEngine.IInstantiateCopy
     {
         public CharacterAction current;
+        object UnityEngine.IInstantiateCopy.CopyForInstantiate(Func<object, object> remap) => new CharacterState { current = (CharacterAction)remap(current) };
     }
 
     public partial class CharacterMovement : MonoBehaviour

@@ -135,6 +135,7 @@ public class RuntimeTests
         using var world = new RuntimeWorld();
         world.EnterGreenhouse();
         var crew = world.Hire(1, WorkerRole.Gardener);
+        var hauler = world.Hire(0, WorkerRole.Hauler); // an idle hauler spawned from the same prefab waits beside it
         RuntimeWorld.Advance(300);
         Assert.Equal("Harvesting", crew.Status);
         StandIn.Host.Frames(10, .1f);
@@ -143,6 +144,7 @@ public class RuntimeTests
         var body = agent.LoadedView.TryCast<Agent>().Character;
         Assert.Equal(new UnityEngine.Vector3(12, 0, 11.2f), body.ThisTransform.position);
         Assert.Same(HaulPresentation.GardeningAction, body.state.current);
+        Assert.Same(HaulPresentation.WaitingAction, HaulerRuntime.Worker(hauler).LoadedView.TryCast<Agent>().Character.state.current);
         Assert.False(body.Movement.Agent.enabled);
         var action = agent.CurrentAction;
         new AgentGhostSimulator().SelectNewAction(agent);
