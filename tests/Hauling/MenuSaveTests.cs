@@ -185,6 +185,11 @@ public partial class MenuSaveTests
 
     static string Companion(string slot) => Path.Combine(Paths.ConfigPath, "NivalisUnofficialPatch", "Hauling",
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(slot))) + ".json");
+    // The slot's hauling companion with its backups and its .required marker.
+    static void DeleteCompanion(string slot)
+    {
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Companion(slot)), Path.GetFileName(Companion(slot)) + "*")) File.Delete(file);
+    }
 
     [Fact]
     public void CrewComesBackWithItsSaveAndATamperedCompanionRefusesTheLoad()
@@ -214,7 +219,7 @@ public partial class MenuSaveTests
 
             // A copy loaded without its companion has no crew; the crew's own slot still loads after it.
             Assert.True(saves.Save(slot + "-bare", false));
-            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Companion(slot)), Path.GetFileName(Companion(slot + "-bare")) + "*")) File.Delete(file);
+            DeleteCompanion(slot + "-bare");
             saves.Load(slot + "-bare");
             Assert.Empty(HaulerRuntime.Document.Greenhouses);
             saves.Load(slot);
@@ -237,7 +242,7 @@ public partial class MenuSaveTests
             foreach (var name in new[] { slot, slot + "-bare" })
             {
                 File.Delete(Path.Combine(Application.persistentDataPath, name + ".sav"));
-                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Companion(name)), Path.GetFileName(Companion(name)) + "*")) File.Delete(file);
+                DeleteCompanion(name);
             }
         }
     }
