@@ -45,7 +45,8 @@ namespace NivalisUnofficialPatch.Hauling
 
         // A hauler's reservation still claims greenhouse stock until the goods are loaded.
         internal static bool Active(GreenhouseCrew crew, long now)
-            => crew.IsEmployed && crew.Job.Phase == HaulPhase.Load && crew.Job.Reserved > 0 && crew.Job.Deadline > now;
+            => crew.IsEmployed && crew.Job.Phase is HaulPhase.ToCrop or HaulPhase.Harvest or HaulPhase.Load &&
+               crew.Job.Reserved > 0 && crew.Job.Deadline > now;
 
         internal static HaulDemand? Choose(IEnumerable<HaulDemand> demands, HaulOptions options)
         {

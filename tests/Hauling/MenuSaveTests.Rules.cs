@@ -62,6 +62,8 @@ public partial class MenuSaveTests
     {
         // Loaded goods have left storage; only a reservation still waiting to load claims it, until its deadline.
         Assert.True(HaulReservations.Active(Worker("g", 0, HaulPhase.Load, 4, deadline: 100), 50));
+        Assert.True(HaulReservations.Active(Worker("g", 0, HaulPhase.ToCrop, 4, deadline: 100), 50));
+        Assert.True(HaulReservations.Active(Worker("g", 0, HaulPhase.Harvest, 4, deadline: 100), 50));
         Assert.False(HaulReservations.Active(Worker("g", 0, HaulPhase.Load, 4, deadline: 100), 100));
         Assert.False(HaulReservations.Active(Worker("g", 0, HaulPhase.ToRestaurant, 4, deadline: 100), 50));
 
