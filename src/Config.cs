@@ -321,9 +321,10 @@ public sealed class Plugin : BasePlugin
 
     public override bool Unload()
     {
-        if (QuickSaveInput.Ready || !NativeEnumFlags.TryStop()) return false;
+        if (QuickSaveInput.Ready) return false;
         if (!SaveRecovery.CanUnload || CleanupRetries.HasPending || !RenderTextureCleanup.CanUnload) return false;
         if (PurchasingOperation.Active || PurchasingPatches.InTransaction || ManagerRecipeLease.Outstanding != 0 || ShoppingNotifications.Pending.Total > 0 || !RuntimePerformance.CanUnload) return false;
+        if (!NativeEnumFlags.TryStop()) return false;
         if (!PlayerGuiLayout.Clear()) return false;
         if (!RenderingOptimizations.Stop(false)) return false;
         ManagerMenu.Clear();

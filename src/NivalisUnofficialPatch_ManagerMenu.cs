@@ -134,6 +134,7 @@ internal static class ManagerMenu
         ScrollRect scroll;
         RectTransform content;
         GameObject details;
+        Button expand;
         bool dirty;
         bool lastPurchasing = true;
 
@@ -297,7 +298,6 @@ internal static class ManagerMenu
             var purchasing = Section(content, "Purchasing");
             Choice(purchasing, "Restaurant funding priority", () => draft.Funding.ToString(), () => draft.Funding = (FundingPriority)(((int)draft.Funding + 1) % 3),
                 "With shared budgets enabled, High / Normal / Low receive weighted shares of 4 / 2 / 1. Dish priorities apply within this restaurant.");
-            Button expand = null;
             expand = Button(Owner.hireButton, purchasing, "SHOW SETTINGS", () => { details.SetActive(!details.activeSelf); RelabelButton(expand.gameObject, details.activeSelf ? "HIDE SETTINGS" : "SHOW SETTINGS"); Reflow(); });
             Height(expand.gameObject, 34);
             controls.Add(expand);
@@ -580,7 +580,7 @@ internal static class ManagerMenu
                 if (!ManagerMoney.TryParse(input.text, out var parsed))
                 {
                     background.color = new Color(.45f, .13f, .10f, 1);
-                    if (details != null && !details.activeSelf) { details.SetActive(true); Reflow(); }
+                    if (details != null && !details.activeSelf && parent == details.transform) { details.SetActive(true); RelabelButton(expand.gameObject, "HIDE SETTINGS"); Reflow(); }
                     status.text = $"{label}: enter 0 to 21474836.47 LIM, with at most two decimal places.";
                     input.Select(); return false;
                 }

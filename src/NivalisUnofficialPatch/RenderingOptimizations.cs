@@ -311,7 +311,7 @@ internal static class RenderingOptimizations
             corrected[i] = Copy(original[i], Color(original[full]).Concat(alpha).ToArray());
         }
         var state = new ChangedLod { Group = group, Original = original };
-        var replacements = corrected.SelectMany(l => l.renderers).Select(r => r!.Pointer).ToHashSet();
+        var replacements = corrected.SelectMany(l => l.renderers).Where(r => r != null).Select(r => r!.Pointer).ToHashSet();
         foreach (var renderer in original.SelectMany(l => l.renderers).Where(r => r != null).DistinctBy(r => r!.Pointer))
             if (!replacements.Contains(renderer!.Pointer)) state.Retired.Add((renderer, renderer.enabled));
         lods.Add(id, state);

@@ -170,6 +170,7 @@ internal static partial class HaulerRuntime
         if (selected is { } chosen)
         {
             crew.Job = new HaulJob { Phase = HaulPhase.Load, Crop = chosen.Item, Started = Now };
+            crew.Status = "No shipment could be reserved";
             if (StartShipment(crew, chosen, available, Now))
             {
                 crew.Status = "Preparing delivery";
@@ -182,7 +183,7 @@ internal static partial class HaulerRuntime
             !destination ? "No selected restaurant is available" :
             !needed ? "Selected restaurants have enough of the stored ingredients" :
             !room ? "Restaurant storage is full or reserved for other deliveries" :
-            "No shipment could be reserved";
+            crew.Status;
         Plugin.ModLog.LogInfo($"Greenhouse dispatch: greenhouse={crew.Greenhouse}; slot={crew.Slot}; " +
             $"stored={inventory.Surplus.ItemCount}; status={crew.Status}.");
     }
@@ -219,6 +220,7 @@ internal static partial class HaulerRuntime
     {
         if (crew.Job.Destination == "")
         {
+            crew.Status = "Produce stored · no restaurant demand";
             if (HaulReservations.Choose(
                     Demands(crew, Item(crew.Job.Crop), home),
                     crew.Options) is not { } demand ||
@@ -228,7 +230,7 @@ internal static partial class HaulerRuntime
                     Inventory(crew).Available(Item(crew.Job.Crop)),
                     Now))
             {
-                BeginReturn(crew, "Produce stored · no restaurant demand");
+                BeginReturn(crew, crew.Status);
                 return;
             }
         }

@@ -117,7 +117,7 @@ internal static partial class HaulerRuntime
             catch (Exception exception)
             {
                 presentationRetry[crew.Key] = Now + 30;
-                if (presentationStatus.GetValueOrDefault(crew.Key) != exception.Message)
+                if (presentationStatus.GetValueOrDefault(crew.Key) != "Display unavailable · " + exception.Message)
                     ModFaults.Report("Stationary worker display; timed work remains active", exception);
                 presentationStatus[crew.Key] = "Display unavailable · " + exception.Message;
             }

@@ -181,10 +181,10 @@ namespace NivalisUnofficialPatch.Hauling
                 return;
             }
 
-            if (primary.Gardening.BuySupplies &&
-                PlanSupplies(crew, home, primary)) return;
             crew.Status = inventory.Surplus.ItemCount >= 128 ?
                 "Storage full" : "Waiting for crops or planting supplies";
+            if (primary.Gardening.BuySupplies &&
+                PlanSupplies(crew, home, primary)) return;
             crew.RetryAfter = Now + 30;
         }
 
