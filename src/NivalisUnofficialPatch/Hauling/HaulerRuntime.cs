@@ -117,9 +117,10 @@ internal static partial class HaulerRuntime
             catch (Exception exception)
             {
                 presentationRetry[crew.Key] = Now + 30;
-                if (presentationStatus.GetValueOrDefault(crew.Key) != "Display unavailable · " + exception.Message)
+                var shown = "Display unavailable · " + exception.Message;
+                if (presentationStatus.GetValueOrDefault(crew.Key) != shown)
                     ModFaults.Report("Stationary worker display; timed work remains active", exception);
-                presentationStatus[crew.Key] = "Display unavailable · " + exception.Message;
+                presentationStatus[crew.Key] = shown;
             }
         }
     }
