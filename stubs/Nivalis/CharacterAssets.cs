@@ -1,6 +1,6 @@
 // Stand-in for the game's character presentation assets (Nivalis: CharacterTask, CharacterAction, IdleAction,
 // CharacterItemData, Character.AnimatorStateType; Nivalis.TransitionAction.InteractEvent) and the AI's ActionResult
-// (Nivalis.GhostSystem.Ai), used by the greenhouse workers' animations and commands (HAUL-B: HaulPresentation, HaulCommands,
+// (Nivalis.GhostSystem.Ai), used by the greenhouse workers' animations and commands (HaulPresentation, HaulCommands,
 // GreenhouseWorkerSubAction) and by StaffWalking. ActionResult declares every name the plug-in uses (two game versions).
 using UnityEngine;
 

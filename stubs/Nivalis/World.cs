@@ -1,5 +1,5 @@
 // Stand-in for the members of shared game types (Nivalis: ApplicationState, GameSceneManager, Venue; Nivalis.Player:
-// PlayerInventory, StaffReceipt; Nivalis.Economy: shop trades) that the greenhouse workers (HAUL-A: HaulerRuntime) use:
+// PlayerInventory, StaffReceipt; Nivalis.Economy: shop trades) that the greenhouse workers (HaulerRuntime) use:
 // leaving the game, paying wages with a staff receipt, a venue's runtime ghost and recording a gardener's seed purchase.
 using System.Runtime.CompilerServices;
 using Nivalis.GhostSystem.Ai;

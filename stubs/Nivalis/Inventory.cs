@@ -1,5 +1,5 @@
 // Stand-in for the game's Nivalis.InventorySystem types (item types, item instances, item containers and their
-// save data) used by the greenhouse workers (HAUL-B): HaulInventory, HaulInventoryPayload, HaulInventoryRestore.
+// save data) used by the greenhouse workers: HaulInventory, HaulInventoryPayload, HaulInventoryRestore.
 // A container keeps one stack per item type in _items; its save data holds, per item type, the instances as
 // native (int,int,int,int) rows: freshness, day created, day last aged, and 0.
 using System;

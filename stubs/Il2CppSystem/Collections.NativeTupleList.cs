@@ -1,5 +1,5 @@
 // Stand-in for the native layout of Il2CppSystem.Collections.Generic.List<ValueTuple<int,int,int,int>> that
-// HaulInventoryPayload (greenhouse workers, HAUL-B) reads and writes: list block +16 _items (array), +24 _size (int32),
+// HaulInventoryPayload (greenhouse workers) reads and writes: list block +16 _items (array), +24 _size (int32),
 // +28 _version (int32); array block +0 class, +24 length (int64), elements at +32 with a 16-byte stride (Item1..Item4
 // at 16 + 4i of a boxed tuple, i.e. 4i within an element). For these lists the native block is kept in step with the
 // managed items: written when the list is made and by WriteNative, read back by ReadNative.

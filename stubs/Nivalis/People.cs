@@ -1,7 +1,7 @@
 // Stand-in for the game's people and AI (Nivalis.GhostSystem.Ai: Person, PersonDataManager, RuntimePersonData, AgentGhost,
 // Agent, AgentGhostSimulator, actions, commands, AISpot; Nivalis.AISpot; Nivalis.Interactables.DoDialogueActionType;
 // Nivalis.SkillSystem) and the character and world pieces people use (Nivalis: Character, CharacterMovement, GreenhouseDoor,
-// CurfewManager, DemographicsManager, CommonReferences), used by the greenhouse workers (HAUL-A: HaulerRuntime; HAUL-B:
+// CurfewManager, DemographicsManager, CommonReferences), used by the greenhouse workers (HaulerRuntime,
 // HaulSpawn, HaulCommands, HaulPeople, HaulResident, WorkerDoorAccess) and shared with the other parts.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the game's greenhouse, clock and greenhouse-console types (Nivalis, Nivalis.UI.Greenhouse) used by the
-// greenhouse workers (HAUL-B): GreenhouseAreaGhost/GreenhouseModuleGhost (beds, climate), GreenhouseArea, GreenhouseManager,
+// greenhouse workers: GreenhouseAreaGhost/GreenhouseModuleGhost (beds, climate), GreenhouseArea, GreenhouseManager,
 // Property, TimeOfDayManager (game clock) and GreenhouseConsoleUI (the console the STAFF tab is added to).
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Stand-in for the UnityEngine.AI pieces the greenhouse workers use beyond AI.Perf.cs (HAUL-A: NavMesh.CalculatePath,
-// NavMeshPath, NavMeshObstacle; HAUL-B: HaulArrival) and the capsule check (Physics.CheckCapsule) of their standing spots.
+// Stand-in for the UnityEngine.AI pieces the greenhouse workers use beyond AI.cs (NavMesh.CalculatePath,
+// NavMeshPath, NavMeshObstacle; HaulArrival) and the capsule check (Physics.CheckCapsule) of their standing spots.
 // A path is complete when both ends lie on the same walkable rectangle of StandIn.Host.NavMeshAreas.
 using System;
 using System.Linq;

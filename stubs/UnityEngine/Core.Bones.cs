@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's HumanBodyBones and Gradient, used by the greenhouse workers (HAUL-B: HaulPresentation's
+// Stand-in for UnityEngine's HumanBodyBones and Gradient, used by the greenhouse workers (HaulPresentation's
 // carried prop, HaulerStaffWidgets' happiness face colour).
 using System.Collections.Generic;
 using System.Linq;

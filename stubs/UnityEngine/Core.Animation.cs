@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine pieces the greenhouse workers (HAUL-A) use beyond the core: Vector2Int, Pose, Random.Range
+// Stand-in for the UnityEngine pieces the greenhouse workers use beyond the core: Vector2Int, Pose, Random.Range
 // and the Animator parameters and root motion (AnimationModule).
 using System;
 using System.Collections.Generic;

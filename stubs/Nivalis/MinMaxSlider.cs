@@ -1,5 +1,5 @@
-// Stand-in for the game's min/max range slider (Nivalis.UI.MinMaxSlider) that the greenhouse STAFF tab (HAUL-B,
-// HaulerStaffWidgets) clones from the restaurant staff list for a worker's shift.
+// Stand-in for the game's min/max range slider (Nivalis.UI.MinMaxSlider) that the greenhouse STAFF tab
+// (HaulerStaffWidgets) clones from the restaurant staff list for a worker's shift.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,5 @@
-// Stand-in for the game's greenhouse bed work used by the gardeners (HAUL-A: WorkerFarming): harvesting a ripe bed into
-// a container and planting a bed. Beds and their crops are HAUL-B's (stubs/Nivalis/HaulingB.Greenhouse.cs).
+// Stand-in for the game's greenhouse bed work used by the gardeners (WorkerFarming): harvesting a ripe bed into
+// a container and planting a bed. Beds and their crops are in stubs/Nivalis/Greenhouse.cs.
 using Nivalis.InventorySystem;
 
 namespace Nivalis

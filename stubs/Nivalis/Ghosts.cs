@@ -1,6 +1,6 @@
 // Stand-in for the game's ghost system (Nivalis.GhostSystem: Ghost, AreaGhost, GhostManager, GhostReference,
 // GhostAISpotReference, IGhostView, StaticGhostViewBase, GhostSystemInitializer; Nivalis.GhostSystem.WanderPoint) used by
-// the greenhouse workers (HAUL-A: HaulerRuntime; HAUL-B: HaulSpawn) and shared with the other parts. A ghost is the
+// the greenhouse workers (HaulerRuntime, HaulSpawn) and shared with the other parts. A ghost is the
 // simulated object of the world; its view (a MonoBehaviour) exists while the ghost's scene is the loaded one.
 using System;
 using System.Collections.Generic;
