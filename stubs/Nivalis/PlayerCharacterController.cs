@@ -1,4 +1,4 @@
-// Stand-in for the game's Nivalis.PlayerCharacterController, as used by PlayerGuiLayout in src/Config.cs.
+// Stand-in for the game's Nivalis.PlayerCharacterController, as used by PlayerGuiLayout in src/Plugin.cs.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;

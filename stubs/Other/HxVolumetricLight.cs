@@ -1,5 +1,5 @@
 // Stand-in for the Hx Volumetric Lighting asset's HxVolumetricLight (global namespace), as used by ProjectorPatch
-// in src/Config.cs. A projector light's shape comes from its Projector; UpdatePosition rebuilds (remembers the
+// in src/Plugin.cs. A projector light's shape comes from its Projector; UpdatePosition rebuilds (remembers the
 // shape it was built for) when told it is the first update.
 using System;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's LightType, Projector and AudioSource, as used by src/Config.cs (ProjectorPatch)
+// Stand-in for UnityEngine's LightType, Projector and AudioSource, as used by src/Plugin.cs (ProjectorPatch)
 // and src/AvaVoice.cs.
 using System;
 

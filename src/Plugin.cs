@@ -380,10 +380,9 @@ internal static class ProjectorPatch
         try { return UpdateBounds(__instance, ref first); }
         catch (Exception exception) { Plugin.Projectors = false; ModFaults.Report("Projector optimization (disabled for session)", exception); return true; }
     }
-    static bool UpdateBounds(HxVolumetricLight __instance, ref bool first)
+    static bool UpdateBounds(HxVolumetricLight light, ref bool first)
     {
         if (!Plugin.Projectors || HxVolumetricCamera.APPLY_FIXES) return true;
-        HxVolumetricLight light = __instance;
         if (first || light.myProjector == null || light.GetLightType() != LightType.Rectangle) return true;
         bool changed = light.myTransform == null || light.myTransform.hasChanged || light.matrixReconstruct
             || light.LastRange != light.LightRange() || light.LastSpotAngle != light.LightSpotAngle()
