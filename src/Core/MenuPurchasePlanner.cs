@@ -58,14 +58,14 @@ internal static class MenuPurchasePlanner
             x => x.Key,
             x => Math.Max(0L, x.Value - stock.GetValueOrDefault(x.Key)));
         var requirement = new Dictionary<string, long>();
-        var overflow = true;
-        for (var d = 0; d < dishes.Count && overflow; d++)
+        var noOverflow = true;
+        for (var d = 0; d < dishes.Count && noOverflow; d++)
         {
             foreach (var input in inputs[d])
             {
                 var current = requirement.GetValueOrDefault(input.Item);
                 var add = (long)input.Units * dishes[d].Target;
-                if (add > long.MaxValue - current) { overflow = false; break; }
+                if (add > long.MaxValue - current) { noOverflow = false; break; }
                 requirement[input.Item] = current + add;
             }
         }
@@ -73,7 +73,7 @@ internal static class MenuPurchasePlanner
             requirement = nativeTargets.ToDictionary(
                 x => x.Key,
                 x => Math.Max(0L, x.Value));
-        if (overflow && requirement.All(x => stock.GetValueOrDefault(x.Key) >= x.Value))
+        if (noOverflow && requirement.All(x => stock.GetValueOrDefault(x.Key) >= x.Value))
             return new MenuPlan(
                 Array.Empty<PlannedPurchase>(),
                 dishes.Select((d, i) => new DishPlan(
@@ -105,7 +105,7 @@ internal static class MenuPurchasePlanner
             (int Revision, long Cost, List<(int Offer, int Units)> Buys)>();
         var quotedCosts = new long[dishes.Count];
         var quotedPreferences = new SupplierPreference[dishes.Count];
-        var spent = Math.Max(0L, budget);
+        var remainingBudget = Math.Max(0L, budget);
         long plannedPaid = 0;
         var emergency = false;
         var bounded = false;
@@ -127,13 +127,13 @@ internal static class MenuPurchasePlanner
                 var cost = Quote(d, policy.Suppliers);
                 if (cost > 0 && boughtBatches >= maxPaidBatches) continue;
                 var candidateEmergency = false;
-                if (cost > spent && policy.EmergencyPurchases && batches[d] == 0 &&
+                if (cost > remainingBudget && policy.EmergencyPurchases && batches[d] == 0 &&
                     policy.Suppliers != SupplierPreference.Cheapest)
                 {
                     cost = Quote(d, SupplierPreference.Cheapest);
                     candidateEmergency = true;
                 }
-                if (cost > spent)
+                if (cost > remainingBudget)
                 {
                     reasons[d] = cost == long.MaxValue
                         ? "Supplier stock cannot complete a batch"
@@ -168,7 +168,7 @@ internal static class MenuPurchasePlanner
                 revisions[input.Item]++;
             }
             batches[pick]++;
-            spent -= pickCost;
+            remainingBudget -= pickCost;
             plannedPaid += pickCost;
             emergency |= pickEmergency;
             if (pickCost > 0) boughtBatches++;
