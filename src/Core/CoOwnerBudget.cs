@@ -59,9 +59,9 @@ internal static class WeightedBudgetAllocator
             var target = 0;
             for (var i = 1; i < ordered.Length; i++)
             {
-                var aPrice = (ordered[i].Spent + result[ordered[i].Venue] + 1L) * ordered[target].Weight;
-                var bPrice = (ordered[target].Spent + result[ordered[target].Venue] + 1L) * ordered[i].Weight;
-                if (aPrice < bPrice) target = i;
+                var candidateLevel = (ordered[i].Spent + result[ordered[i].Venue] + 1L) * ordered[target].Weight;
+                var targetLevel = (ordered[target].Spent + result[ordered[target].Venue] + 1L) * ordered[i].Weight;
+                if (candidateLevel < targetLevel) target = i;
             }
             result[ordered[target].Venue]++;
         }
