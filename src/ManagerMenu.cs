@@ -400,9 +400,9 @@ internal static class ManagerMenu
             };
             for (int i = 0; i < actionButtons.Length; i++)
             {
-                var r = actionButtons[i].GetComponent<RectTransform>();
-                r.anchorMin = new Vector2(i / 3f, 0); r.anchorMax = new Vector2((i + 1) / 3f, 1);
-                r.offsetMin = new Vector2(4, 0); r.offsetMax = new Vector2(-4, 0);
+                var buttonRect = actionButtons[i].GetComponent<RectTransform>();
+                buttonRect.anchorMin = new Vector2(i / 3f, 0); buttonRect.anchorMax = new Vector2((i + 1) / 3f, 1);
+                buttonRect.offsetMin = new Vector2(4, 0); buttonRect.offsetMax = new Vector2(-4, 0);
                 controls.Add(actionButtons[i]);
             }
             status = MenuVisuals.Text(root.transform, labelSource, applied, 15);
@@ -435,13 +435,13 @@ internal static class ManagerMenu
         {
             if (Owner == null || Owner._window == null) return;
             // Drop the cached scroll rects so the game asks GetScrollRects again.
-            var game = UnityEngine.Object.FindObjectOfType<UIScrollViewHandler>();
-            if (game == null) return;
+            var handler = UnityEngine.Object.FindObjectOfType<UIScrollViewHandler>();
+            if (handler == null) return;
             var provider = Owner._window.Cast<IScrollRectsProvider>();
-            game._scrollRectCache.Remove(provider);
+            handler._scrollRectCache.Remove(provider);
             // The focused window keeps its own copy; refresh it too.
-            if (game._focusedWindow != null && game._focusedWindow.Pointer == provider.Pointer)
-                game._focusedScrollRects = game.GetScrollRects(provider);
+            if (handler._focusedWindow != null && handler._focusedWindow.Pointer == provider.Pointer)
+                handler._focusedScrollRects = handler.GetScrollRects(provider);
         }
         void AddScrollbar()
         {
@@ -591,11 +591,11 @@ internal static class ManagerMenu
 
             foreach (var direction in new[] { -1, 1 })
             {
-                var b = Button(Owner.hireButton, row, direction < 0 ? "−" : "+", () => { set((int)Math.Clamp(value() + direction * moneyStep * 100L, 0, int.MaxValue)); Changed(); });
-                var r = b.GetComponent<RectTransform>();
-                r.anchorMin = new Vector2(direction < 0 ? .52f : .89f, 1); r.anchorMax = new Vector2(direction < 0 ? .59f : 1f, 1);
-                r.offsetMin = new Vector2(0, -34); r.offsetMax = new Vector2(-4, 0);
-                controls.Add(b); AutoScroll(b);
+                var button = Button(Owner.hireButton, row, direction < 0 ? "−" : "+", () => { set((int)Math.Clamp(value() + direction * moneyStep * 100L, 0, int.MaxValue)); Changed(); });
+                var buttonRect = button.GetComponent<RectTransform>();
+                buttonRect.anchorMin = new Vector2(direction < 0 ? .52f : .89f, 1); buttonRect.anchorMax = new Vector2(direction < 0 ? .59f : 1f, 1);
+                buttonRect.offsetMin = new Vector2(0, -34); buttonRect.offsetMax = new Vector2(-4, 0);
+                controls.Add(button); AutoScroll(button);
             }
         }
         void AutoScroll(Selectable button)
