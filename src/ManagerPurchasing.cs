@@ -269,7 +269,7 @@ internal static class ManagerPolicies
                 if (error is null && ManagerPolicyStore.Hash(Native(loadingSlot)) != loadingRevision)
                 { error = new InvalidDataException("Native save changed while manager policies were loading."); }
             }
-            catch (System.Exception hash) { error = hash; }
+            catch (System.Exception hashError) { error = hashError; }
             document = error is null ? staged ?? new() : new();
             Account = new(document.Ledger);
             Reports.Clear(); ManagerSharedBudget.Reset();
