@@ -87,9 +87,9 @@ internal static class SaveRecovery
         RecoveryFiles.ValidateCapture(folder,request,false);
         if(request.Companions.Values.Contains("city"))
         {
-            var assemblyCalendarType=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a=>a.GetName().Name=="NivalisCityLife")?.GetType("NivalisCityLife.SaveIntegrationV1");
-            var assemblyCalendarMethod=assemblyCalendarType?.GetMethod("CanMigrate",BindingFlags.Public|BindingFlags.Static);
-            if(assemblyCalendarMethod?.ReturnType!=typeof(bool) || !(bool)assemblyCalendarMethod.Invoke(null,null)) throw new NotSupportedException("City Life's compatible save-companion adapter must be initialized before recovery.");
+            var cityLifeIntegration=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a=>a.GetName().Name=="NivalisCityLife")?.GetType("NivalisCityLife.SaveIntegrationV1");
+            var canMigrate=cityLifeIntegration?.GetMethod("CanMigrate",BindingFlags.Public|BindingFlags.Static);
+            if(canMigrate?.ReturnType!=typeof(bool) || !(bool)canMigrate.Invoke(null,null)) throw new NotSupportedException("City Life's compatible save-companion adapter must be initialized before recovery.");
         }
         if(request.Companions.Values.Contains("manager") && !ManagerPolicies.LoadAllowed) throw new InvalidOperationException("Manager companion owner has unresolved state.");
         var type=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a=>a.GetName().Name=="NivalisFurnishings")?.GetType("NivalisFurnishings.RecoveryTablesV1");
