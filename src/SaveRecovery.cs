@@ -38,10 +38,10 @@ internal static class SaveRecovery
         if (Directory.Exists(Root)) foreach(var dir in Directory.EnumerateDirectories(Root).Take(64))
         {
             var requestPath=Path.Combine(dir,"request.json"); if(!File.Exists(requestPath)) continue;
-            var g=RecoveryFiles.Read(requestPath);
+            var request=RecoveryFiles.Read(requestPath);
             var journalPath=Path.Combine(dir,"journal.json");
-            var state=File.Exists(journalPath)?RecoveryFiles.Read(journalPath).State:g.State;
-            if(state=="Prepared") yield return ("Recover prepared save: "+g.SourceSlot,()=>Begin(dir));
+            var state=File.Exists(journalPath)?RecoveryFiles.Read(journalPath).State:request.State;
+            if(state=="Prepared") yield return ("Recover prepared save: "+request.SourceSlot,()=>Begin(dir));
         }
         if (active?.State=="Complete" && active.Goods.Values.Any(v=>v.Count>0)) yield return ("Recovered goods — collect what fits and save",Claim);
     }
@@ -130,7 +130,7 @@ internal static class SaveRecovery
         }
         ModFaults.Report("Save recovery incomplete; destination quarantined, originals retained",all.Count==1?error:new AggregateException(all));
     }
-    internal static void Tick(RuntimePerformancePump owner) { foreach(var l in leases) l.Tick(Time.realtimeSinceStartupAsDouble,e=>ModFaults.Report("Recovery override cleanup",e));
+    internal static void Tick(RuntimePerformancePump owner) { foreach(var lease in leases) lease.Tick(Time.realtimeSinceStartupAsDouble,e=>ModFaults.Report("Recovery override cleanup",e));
         if(!readyToPublish || active?.State!="Loading" || SerializationManager.Instance.IsInitializing || !GameSceneManager.Instance.IsGameplayInitialized) return; readyToPublish=false;
         try
         {
@@ -145,7 +145,7 @@ internal static class SaveRecovery
                 RecoveryRecordRules.Table(pair.Key,pair.Value.isRuntimeInstantiated,pair.Value.FindValue(0)?.TryCast<SavedTransform>()!=null,table!=null,table?.Parent.ReferencedId,retiredGhosts);
             }
             endTables!.Invoke(null,null); endTables=null; Publish();
-            foreach(var l2 in leases) l2.Request(Time.realtimeSinceStartupAsDouble,e=>ModFaults.Report("Recovery override cleanup",e));
+            foreach(var lease in leases) lease.Request(Time.realtimeSinceStartupAsDouble,e=>ModFaults.Report("Recovery override cleanup",e));
             Plugin.ModLog.LogInfo("Recovered native save and companions published: "+active!.TargetSlot+". Use Recovered goods to collect remaining items.");
         }
         catch(Exception error) { Fail(error); }
