@@ -226,7 +226,7 @@ internal static class SaveRecovery
         private static bool Prefix(SaveReader reader, string id, ref string prefabId, ref bool __result)
         {
             if (active?.State!="Loading") return true;
-            if (retiredGhosts.Contains(id)) { var wrapped=reader._objectStack.Peek().Item2; RecoveryRecordRules.PayloadBoundary(reader.Reader.reader.BaseStream.Position,reader.Reader.reader.BaseStream.Length,wrapped); reader.Reader.reader.BaseStream.Position=wrapped; __result=false; return false; }
+            if (retiredGhosts.Contains(id)) { var recordEnd=reader._objectStack.Peek().Item2; RecoveryRecordRules.PayloadBoundary(reader.Reader.reader.BaseStream.Position,reader.Reader.reader.BaseStream.Length,recordEnd); reader.Reader.reader.BaseStream.Position=recordEnd; __result=false; return false; }
             if (mappings.TryGetValue(prefabId, out var replacement)) prefabId=replacement;
             return true;
         }
