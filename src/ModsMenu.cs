@@ -71,8 +71,8 @@ internal static partial class ModsMenu
             staging = new GameObject("UnofficialPatch.ModsConstruction"); staging.SetActive(false);
             root = MenuVisuals.Rect(staging.transform, "Cyvevia.ModsOptions").gameObject; root.SetActive(false);
             MenuVisuals.CopyRect(source.transform, root.transform);
-            var group2 = root.AddComponent<CanvasGroup>();
-            Panel = root.AddComponent<UISubPanel>(); Panel._canvasGroup = group2; Panel.startVisible = false;
+            var canvasGroup = root.AddComponent<CanvasGroup>();
+            Panel = root.AddComponent<UISubPanel>(); Panel._canvasGroup = canvasGroup; Panel.startVisible = false;
             if (source.fadeInTimeOverride == null || source.fadeOutTimeOverride == null || source.ease == null) throw new InvalidOperationException("Native settings fade configuration is missing.");
             Panel.fadeInTimeOverride = source.fadeInTimeOverride; Panel.fadeOutTimeOverride = source.fadeOutTimeOverride; Panel.ease = source.ease;
             var scrollObject = MenuVisuals.Clone(source.scroll.gameObject, root.transform, "Options"); Scroll = scrollObject.GetComponent<ScrollRect>();
