@@ -113,7 +113,7 @@ internal static partial class ModsMenu
                 if (name == "Better Time")
                 {
                     var shortcut = MakeButton(source.applyButton, body, "Change Wait key or controller button", () =>
-                    { var controls2 = Owner.GetComponentInChildren<ControlsSettingsUI>(true); if (controls2 != null) group.SwitchToPanel(controls2); });
+                    { var controlsPage = Owner.GetComponentInChildren<ControlsSettingsUI>(true); if (controlsPage != null) group.SwitchToPanel(controlsPage); });
                     (shortcut.GetComponent<LayoutElement>() ?? shortcut.gameObject.AddComponent<LayoutElement>()).preferredHeight = 52; controls.Add(shortcut); controlOwners.Add(name);
                 }
                 body.gameObject.SetActive(sections.IsExpanded(name));
