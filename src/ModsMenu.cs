@@ -126,8 +126,8 @@ internal static partial class ModsMenu
             actionBar.anchorMin = Vector2.zero; actionBar.anchorMax = new Vector2(1,0); actionBar.offsetMin = new Vector2(20,12); actionBar.offsetMax = new Vector2(-20,65);
             apply = MakeButton(source.applyButton, actionBar, "SAVE", () => Commit());
             reset = MakeButton(source.resetButton, actionBar, "CANCEL CHANGES", () => { Draft.Discard(); Refresh(); });
-            var reset2 = MakeButton(source.restoreDefaultsButton, actionBar, "RESET ALL MOD SETTINGS", () => { Draft.Defaults(); Refresh(); });
-            var buttons = new[] { apply, reset, reset2 };
+            var restoreDefaults = MakeButton(source.restoreDefaultsButton, actionBar, "RESET ALL MOD SETTINGS", () => { Draft.Defaults(); Refresh(); });
+            var buttons = new[] { apply, reset, restoreDefaults };
             for (var i = 0; i < buttons.Length; i++)
             {
                 var rectangle = buttons[i].GetComponent<RectTransform>(); rectangle.anchorMin = new Vector2(i / 3f,0); rectangle.anchorMax = new Vector2((i + 1) / 3f,1); rectangle.offsetMin = new Vector2(5,0); rectangle.offsetMax = new Vector2(-5,0);
