@@ -100,12 +100,12 @@ internal static partial class ModsMenu
                 autoScroll.scrollRect = Scroll; autoScroll.autoClick = false; autoScroll.rectTransformOverride = header.GetComponent<RectTransform>();
                 controls.Add(header); controlOwners.Add(null);
                 modSections.Add((name, header, body.gameObject, options.Length));
-                string sourceFile = null;
+                string previousSection = null;
                 foreach (var option in options)
                 {
-                    if (option.SectionName.Length > 0 && option.SectionName != sourceFile)
+                    if (option.SectionName.Length > 0 && option.SectionName != previousSection)
                     { var section = MenuVisuals.Rect(body, option.SectionName); section.gameObject.AddComponent<LayoutElement>().preferredHeight = 40; MenuVisuals.Text(section, font, option.SectionName, 23); }
-                    sourceFile = option.SectionName;
+                    previousSection = option.SectionName;
                     AddRow(source, option, font, body);
                     controlOwners.Add(name);
                 }
