@@ -337,7 +337,7 @@ internal static partial class ModsMenu
     { static bool Prefix(Slider __instance, AxisEventData eventData) { if (eventData.moveDir != MoveDirection.Left && eventData.moveDir != MoveDirection.Right) return true; foreach (var view in views.Values) if (view.StepSlider(__instance, eventData)) return false; return true; } }
     static void Open(SettingsPanel owner)
     {
-        foreach (var pair in views.Where(p => p.Value.Owner == null).Select(p => p.Key).ToArray()) { views[pair].Dispose(); views.Remove(pair); }
+        foreach (var id in views.Where(p => p.Value.Owner == null).Select(p => p.Key).ToArray()) { views[id].Dispose(); views.Remove(id); }
         var view = Find(owner);
         if (view == null)
         {
