@@ -56,8 +56,8 @@ internal static partial class ModsMenu
             name.SetActive(true);
             var autoScroll = control.GetComponent<GamepadAutoScroll>() ?? control.gameObject.AddComponent<GamepadAutoScroll>();
             autoScroll.scrollRect = Scroll; autoScroll.autoClick = false; autoScroll.rectTransformOverride = row;
-            var title = MenuVisuals.Text(row, font, "", 17);
-            rows.Add((option, toggle, slider, number, title, name)); controls.Add(control);
+            var details = MenuVisuals.Text(row, font, "", 17);
+            rows.Add((option, toggle, slider, number, details, name)); controls.Add(control);
             RefreshStatus();
         }
     }

@@ -46,7 +46,7 @@ internal static partial class ModsMenu
         Button apply, reset;
         TextMeshProUGUI status;
         CanvasBehaviourManager rootCanvas, tabCanvas;
-        readonly List<(Core.ModOption Option, ToggleSettingUI Toggle, SliderSettingUI Slider, TMP_InputField Number, TextMeshProUGUI Title, GameObject Name)> rows = [];
+        readonly List<(Core.ModOption Option, ToggleSettingUI Toggle, SliderSettingUI Slider, TMP_InputField Number, TextMeshProUGUI Details, GameObject Name)> rows = [];
         readonly List<Selectable> controls = [];
         readonly List<string> controlOwners = [];
         readonly List<(string Name, Button Header, GameObject Body, int Rows)> modSections = [];
@@ -197,7 +197,7 @@ internal static partial class ModsMenu
             foreach (var row in rows)
             {
                 if (row.Option.HasNamedValue && row.Slider != null) row.Slider.valueText.text = row.Option.Display(row.Option.Pending);
-                row.Title.text = (row.Option.TypedNumber && row.Number == null ? "Numeric entry unavailable. Edit this mod's configuration file.\n" : "")
+                row.Details.text = (row.Option.TypedNumber && row.Number == null ? "Numeric entry unavailable. Edit this mod's configuration file.\n" : "")
                     + (invalidNumbers.Contains(row.Option) ? "Invalid number. Check the required range.\n" : "")
                     + row.Option.HelpText + "\nSelected: " + row.Option.Display(row.Option.Pending)
                     + " | Default: " + row.Option.Display(row.Option.Entry.DefaultValue)
