@@ -57,8 +57,8 @@ internal sealed class ModOption
         }
         if (Entry.SettingType != typeof(float) || value is not float amount || !float.IsFinite(amount))
             throw new ArgumentException("Invalid value for " + Title);
-        amount = (float)Math.Clamp(amount, Minimum, Maximum);
-        return (float)Math.Clamp((float)(Math.Round((decimal)amount / (decimal)Step,
+        amount = Math.Clamp(amount, Minimum, Maximum);
+        return Math.Clamp((float)(Math.Round((decimal)amount / (decimal)Step,
             MidpointRounding.AwayFromZero) * (decimal)Step), Minimum, Maximum);
     }
     internal string Display(object value) => display != null ? display(value) :
