@@ -109,7 +109,7 @@ internal static partial class ShoppingMenu
             int originalSelection = filtering.sortingDropdown.value;
             restore.Add(() =>
             {
-                if (filtering == null!) return;
+                if (filtering == null) return;
                 filtering.sortingValues = original;
                 filtering.sortingDropdown.SetValueWithoutNotify(originalSelection);
                 filtering.CreateOptions();
@@ -129,7 +129,7 @@ internal static partial class ShoppingMenu
                 Navigation original = toggle.navigation;
                 restore.Add(() =>
                 {
-                    if (toggle != null!) toggle.navigation = original;
+                    if (toggle != null) toggle.navigation = original;
                 });
                 Navigation updated = original;
                 updated.mode = Navigation.Mode.Explicit;
@@ -150,7 +150,7 @@ internal static partial class ShoppingMenu
             Toggle control = Decorations;
             work.Add("Shopping decoration reset", () =>
             {
-                if (control != null!) control.SetIsOnWithoutNotify(false);
+                if (control != null) control.SetIsOnWithoutNotify(false);
             });
             if (!ownerDestroying)
                 foreach (Action action in restore)
@@ -158,7 +158,7 @@ internal static partial class ShoppingMenu
             restore.Clear();
             work.Add("Shopping decoration unregister", () =>
             {
-                if (control != null! && canvas != null!)
+                if (control != null && canvas != null)
                     CanvasBehaviourManager.UnregisterRuntimeChildren(
                         control.transform, canvas);
                 unregistered = true;
@@ -168,12 +168,12 @@ internal static partial class ShoppingMenu
                 if (!unregistered)
                     throw new InvalidOperationException(
                         "Shopping control remains registered.");
-                if (!ownerDestroying && control != null!)
+                if (!ownerDestroying && control != null)
                     UnityEngine.Object.Destroy(control.gameObject);
             });
             work.Add("Shopping staging destruction", () =>
             {
-                if (staging != null!) UnityEngine.Object.Destroy(staging);
+                if (staging != null) UnityEngine.Object.Destroy(staging);
             });
             CleanupRetries.Submit(work);
         }
@@ -224,7 +224,7 @@ internal static partial class ShoppingMenu
                 if (view.Filter ==
                         __instance.shopUIFiltering &&
                     view.Decorations.isOn)
-                    return stack != null! && stack.Type != null! &&
+                    return stack != null && stack.Type != null &&
                            stack.Type.IsFurniture &&
                            (stack.Type.FurnitureCategory &
                                 ShoppingCategory.Decoration) != 0;
@@ -250,7 +250,7 @@ internal static partial class ShoppingMenu
             try
             {
                 InventoryItemFilteringUi filtering = __instance.itemFiltering;
-                if (filtering == null! ||
+                if (filtering == null ||
                     !views.Values.Any(v => v.Owner.vendorItems == __instance ||
                                            v.Owner.playerItems == __instance)) return;
                 int selected = filtering.sortingDropdown.value;
@@ -281,7 +281,7 @@ internal static partial class ShoppingMenu
     {
         private static void Postfix(ShopItemDisplayUI __instance, int price)
         {
-            if (active != null!) active!.Prices[__instance.GetInstanceID()] = price;
+            if (active != null) active.Prices[__instance.GetInstanceID()] = price;
         }
     }
 
@@ -304,7 +304,7 @@ internal static partial class ShoppingMenu
                 {
                     IItemDisplayUI item = list.GetItem(i);
                     ShopItemDisplayUI? display = item.TryCast<ShopItemDisplayUI>();
-                    if (display == null! || !context.Prices.TryGetValue(
+                    if (display == null || !context.Prices.TryGetValue(
                             display.GetInstanceID(), out int price))
                         throw new InvalidOperationException(
                             "Shopping row missing its displayed price; native ordering retained.");

@@ -52,12 +52,12 @@ internal static class ShoppingNoticePatch
             notificationId != "Manager_Buy") return true;
         try
         {
-            if (!ShoppingNotifications.SessionReady() || parameters == null! ||
+            if (!ShoppingNotifications.SessionReady() || parameters == null ||
                 parameters.Length != 1 ||
                 string.IsNullOrWhiteSpace(parameters[0])) return true;
             VenueAreaGhost? venue = ShoppingNotifications.NoticeVenue;
-            if (venue == null!) return true;
-            if (!venue!.RestockNotificationsEnabled) return false;
+            if (venue == null) return true;
+            if (!venue.RestockNotificationsEnabled) return false;
             ShoppingNotifications.Pending.Add(
                 parameters[0], TimeOfDayManager.TotalGameSeconds,
                 Time.realtimeSinceStartupAsDouble, venue.Venue.Guid);
