@@ -611,7 +611,7 @@ internal static partial class HaulerMenu
             string destinationName = HaulerRuntime.Restaurant(crew.Job.Destination)?.GetName() ?? "—";
             long departure = crew.Options.NextDeparture(HaulerRuntime.Now, crew.LastDepartureSlot);
             string next = departure == HaulerRuntime.Now ? "when ready" : Clock((int)(departure % 86400));
-            Text(progress, $"Next delivery: {next} · Destination: {destinationName} · cargo {counts.Item1} · greenhouse storage {counts.Item2} / {128}");
+            Text(progress, $"Next delivery: {next} · Destination: {destinationName} · cargo {counts.Item1} · greenhouse storage {counts.Item2} / {HaulInventory.SurplusLimit}");
             if (shiftLabel != null) shiftLabel.text = "Shift " + Clock(draft.Start) + "–" + Clock(draft.End) + " · curfew 02:00–08:00"
                 + (crew.Hired == null ? "" : " · quoted " + Money(crew.Hired.Quote(draft)) + " LIM / shift");
             if (recordLabel != null && recordRoot?.activeSelf == true)
@@ -1138,7 +1138,7 @@ internal static partial class HaulerMenu
             for (int i = storageRoot.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.DestroyImmediate(storageRoot.transform.GetChild(i).gameObject);
             var produce = HaulerRuntime.Inventory(crew).Surplus;
             var backpack = global::Nivalis.Singleton<PlayerManager>.Instance.LocalPlayer.Inventory.Items;
-            Note(storageRoot.transform, (withdrawing ? "In greenhouse storage" : "In your backpack") + " · storage " + produce.ItemCount + " / 128", 30, 18);
+            Note(storageRoot.transform, (withdrawing ? "In greenhouse storage" : "In your backpack") + " · storage " + produce.ItemCount + " / " + HaulInventory.SurplusLimit, 30, 18);
             var items = HaulInventory.Instances(withdrawing ? produce : backpack).Where(i => withdrawing || i.Type.IsIngredient || i.Type.IsSeed).GroupBy(i => i.Type.Guid).ToList();
             if (items.Count == 0)
                 Note(storageRoot.transform, withdrawing ? "Storage is empty. Choose DEPOSIT FROM BACKPACK to add harvested produce or seeds." : "No produce or seeds in your backpack. Harvest a crop or buy planting supplies first.", 56, 18);
@@ -1151,10 +1151,10 @@ internal static partial class HaulerMenu
                 label.rectTransform.offsetMax = new(-310, 0); label.enableWordWrapping = false; label.overflowMode = TextOverflowModes.Ellipsis;
                 var button = Button(template, row, takeOut ? "WITHDRAW ONE" : "DEPOSIT ONE", () => TransferStoredItem(id, takeOut));
                 CompactControl(button, -300, 300);
-                button.interactable = HaulerRuntime.StorageError == null && (takeOut || produce.ItemCount < 128);
+                button.interactable = HaulerRuntime.StorageError == null && (takeOut || produce.ItemCount < HaulInventory.SurplusLimit);
                 AddControl(button);
             }
-            if (!withdrawing && produce.ItemCount >= 128)
+            if (!withdrawing && produce.ItemCount >= HaulInventory.SurplusLimit)
                 Note(storageRoot.transform, "Storage is full. Withdraw items or let a hauler complete a delivery.", 40, 17);
             lastStorageCount = produce.ItemCount; lastBackpackCount = backpack.ItemCount;
             if (panelCanvas != null) { CanvasBehaviourManager storageCanvas = null; CanvasBehaviourManager.RegisterRuntimeChildren(storageRoot, ref storageCanvas); }
