@@ -629,7 +629,7 @@ internal static partial class HaulerMenu
             }
 
             if (confirmDismiss) message = "Confirm dismissal: no new work. Carried goods return to greenhouse storage before the employee leaves.";
-            if (string.IsNullOrEmpty(message)) message = "Under development - not recommended for use yet.";
+            if (string.IsNullOrEmpty(message)) message = HaulerRuntime.DevelopmentWarning;
             Text(applied, actionError ? feedback : message);
         }
 
@@ -998,7 +998,7 @@ internal static partial class HaulerMenu
                 message = "Hire " + candidate.Name + " · " + Money(candidate.Quote(crew.Options)) + " LIM per shift";
             }
             if (!actionError && confirmDismiss) message = "Dismiss " + crew.Hired.Name + "? Carried goods return before they leave.";
-            if (string.IsNullOrEmpty(message)) message = HaulerRuntime.Enabled ? "Under development - not recommended for use yet." : "Enable Greenhouse workers in Settings > Mods to hire staff.";
+            if (string.IsNullOrEmpty(message)) message = HaulerRuntime.Enabled ? HaulerRuntime.DevelopmentWarning : "Enable Greenhouse workers in Settings > Mods to hire staff.";
             if (applied != null) Text(applied, message);
         }
 
