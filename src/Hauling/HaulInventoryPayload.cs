@@ -52,7 +52,7 @@ namespace NivalisUnofficialPatch.Hauling
 
         internal static Il2CppMscorlib.Collections.Generic.List<Il2CppMscorlib.ValueTuple<int, int, int, int>> Create(IReadOnlyList<int[]> rows)
         {
-            if (rows.Count > 65536) throw new InvalidDataException("Inventory item limit exceeded.");
+            if (rows.Count > InventoryPayload.Limit) throw new InvalidDataException("Inventory item limit exceeded.");
             var list = new Il2CppMscorlib.Collections.Generic.List<Il2CppMscorlib.ValueTuple<int, int, int, int>>(rows.Count);
             var data = CheckedArray(list, out var count, out var capacity);
             if (count != 0) throw new InvalidDataException("Native inventory list was not empty.");
