@@ -39,7 +39,7 @@ internal sealed class HaulOptions
     }
     internal void Validate()
     {
-        if (Start < 8 * 3600 || Start >= 26 * 3600 || End <= Start || End > 26 * 3600
+        if (Start < HaulShiftEditor.First || Start >= HaulShiftEditor.Last || End <= Start || End > HaulShiftEditor.Last
             || !Enum.IsDefined(typeof(HarvestMode), Mode) || Restaurants is null || Restaurants.Count > 256)
             throw new InvalidDataException("Choose a shift within 08:00–02:00, ending after it starts.");
         if (DeliveryMinutes is not (30 or 60 or 120 or 180 or 240)
