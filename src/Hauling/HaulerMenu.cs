@@ -348,8 +348,7 @@ internal static partial class HaulerMenu
             {
                 bool owned = Owner._greenhouse != null && global::Nivalis.Singleton<PlayerManager>.Instance.LocalPlayer.IsOwningProperty(Owner._greenhouse.Property);
                 if (entry.gameObject.activeSelf != owned) entry.gameObject.SetActive(owned);
-                bool wanted = owned;
-                if (entry.interactable != wanted) entry.interactable = wanted;
+                if (entry.interactable != owned) entry.interactable = owned;
                 nextRefresh = now + 0.25f;
                 if (root != null && !openingFailed) Refresh(false);
             }

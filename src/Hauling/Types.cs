@@ -269,8 +269,7 @@ internal sealed class GreenhouseCrew
     {
         if (!IsEmployed || now <= PayrollTime) return 0;
         var numerator = checked(Options.PaidSeconds(PayrollTime, now) * PayrollRate + PayrollRemainder);
-        var shiftPay = numerator / (Options.End - Options.Start);
-        return shiftPay;
+        return numerator / (Options.End - Options.Start);
     }
     internal void CommitPayroll(long now, bool paid)
     {
