@@ -359,7 +359,7 @@ internal static partial class HaulerMenu
                 if (storageRoot?.activeSelf == true)
                 {
                     // Rebuild the storage list only when either inventory changed.
-                    if (storageRoot?.activeSelf == true && crew != null)
+                    if (crew != null)
                     {
                         int count = HaulerRuntime.Inventory(crew).Surplus.ItemCount;
                         int backpackCount = global::Nivalis.Singleton<PlayerManager>.Instance.LocalPlayer.Inventory.Items.ItemCount;
