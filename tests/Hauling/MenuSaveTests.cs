@@ -197,7 +197,7 @@ public partial class MenuSaveTests
         using var world = new RuntimeWorld();
         var host = Singleton<SerializationManager>.Instance == null ? new GameObject("Saves") : null;
         var saves = host != null ? host.AddComponent<SerializationManager>() : Singleton<SerializationManager>.Instance;
-        string slot = "haulb-" + Guid.NewGuid().ToString("N");
+        string slot = "hauling-" + Guid.NewGuid().ToString("N");
         var saved = GhostManager.Instance.Ghosts.ToArray().Select(g => g.Id).ToHashSet();
         try
         {
