@@ -48,7 +48,7 @@ internal static class StaffWalking
     {
         work = null;
 
-        if (character == null || character == null)
+        if (character == null)
         {
             return false;
         }
@@ -290,7 +290,7 @@ internal static class StaffWalking
 
             try
             {
-                if (__state.Animator != null && __state.Animator != null)
+                if (__state.Animator != null)
                 {
                     __state.Animator.speed = __state.Original;
                 }
@@ -319,7 +319,6 @@ internal static class StaffWalking
             cleanup.Add("Staff animation restoration", () =>
             {
                 if (state.Animator != null &&
-                    state.Animator != null &&
                     state.Animator.speed == state.Written)
                 {
                     state.Animator.speed = state.Original;
@@ -345,7 +344,7 @@ internal static class StaffWalking
         {
             var character = state.PausedCharacter;
 
-            if (character == null || character == null)
+            if (character == null)
             {
                 return;
             }
