@@ -54,7 +54,7 @@ internal static class StaffWalking
         }
 
         bool sameCharacter = current.Owner != null &&
-            current.Owner.Pointer == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)character).Pointer;
+            current.Owner.Pointer == character.Pointer;
 
         if (sameCharacter && current.Evaluated)
         {
@@ -431,7 +431,7 @@ internal static class SupplierSelectionPatch
 
             if (transition.ToLocation != null)
             {
-                yield return ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)transition.ToLocation).Pointer;
+                yield return transition.ToLocation.Pointer;
             }
         }
     }
