@@ -83,9 +83,9 @@ static class RuntimePerformance
     static void Patch(Type type, string method, string prefix = null, string postfix = null, string finalizer = null)
     {
         var original = AccessTools.Method(type, method) ?? throw new MissingMethodException(type.FullName, method);
-        hooks.Patch(original,fm(prefix),fm(postfix),null,fm(finalizer),null);
+        hooks.Patch(original,HookMethod(prefix),HookMethod(postfix),null,HookMethod(finalizer),null);
     }
-    internal static HarmonyMethod fm(string name) => name == null ? null : new(typeof(RuntimePerformance),name);
+    internal static HarmonyMethod HookMethod(string name) => name == null ? null : new(typeof(RuntimePerformance),name);
 
     static void Fault(string feature, Exception error, ref bool failed)
     {
