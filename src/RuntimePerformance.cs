@@ -19,7 +19,7 @@ static class RuntimePerformance
     static readonly Core.WorkBudget<FakePoint> pending = new();
     static readonly HashSet<int> initialized = new();
     static readonly HashSet<int> firstPopulation = new();
-    static readonly Dictionary<nint, (nint Sequence, float Due, long Hour)> idleChecks = new();
+    static readonly Dictionary<nint, (nint Action, float Due, long Clock)> idleChecks = new();
     static bool ready, spawnFault, scheduleFault, cameraFault, spawnInstalled, scheduleInstalled, executing;
     static int scene;
     static float nextLog, nextCameraSearch;
@@ -126,9 +126,9 @@ static class RuntimePerformance
             var state = NativeIdleAccess.Read(id);
             if (state.Action==0 || !NativeTypes.Is<IdleAgentAction>(state.Type)) { idleChecks.Remove(id); return true; }
             if (IdleVisible(id)) { idleChecks.Remove(id); return true; }
-            float now=batch.Sampled?batch.Now:Time.unscaledTime; long hour=batch.Sampled?batch.Clock:Nivalis.TimeOfDayManager.TotalGameSeconds;
-            if (idleChecks.TryGetValue(id,out var value) && value.Sequence==state.Action && hour==value.Hour && now<value.Due && now>=value.Due-0.05f) { skippedSchedules++; return false; }
-            if (idleChecks.Count>=1024) idleChecks.Clear(); idleChecks[id]=(state.Action,now+0.05f,hour); return true;
+            float now=batch.Sampled?batch.Now:Time.unscaledTime; long clock=batch.Sampled?batch.Clock:Nivalis.TimeOfDayManager.TotalGameSeconds;
+            if (idleChecks.TryGetValue(id,out var value) && value.Action==state.Action && clock==value.Clock && now<value.Due && now>=value.Due-0.05f) { skippedSchedules++; return false; }
+            if (idleChecks.Count>=1024) idleChecks.Clear(); idleChecks[id]=(state.Action,now+0.05f,clock); return true;
         } catch (Exception error) { Fault("idle polling",error,ref scheduleFault); return true; }
     }
     static bool IdleVisible(nint id)
