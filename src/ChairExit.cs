@@ -44,30 +44,30 @@ internal static class ChairExitPatch
         foreach (var slot in points)
         {
             if (slot == null) continue;
-            var p = CharacterUtils.TransformPointUnscaled(spot.transform, slot.position);
-            if (NavMesh.SamplePosition(p, out var h, .2f, NavMesh.AllAreas) && NativeClear(p)) return true;
+            var point = CharacterUtils.TransformPointUnscaled(spot.transform, slot.position);
+            if (NavMesh.SamplePosition(point, out var hit, .2f, NavMesh.AllAreas) && NativeClear(point)) return true;
         }
 
         var reason = "no authored exit slots";
         foreach (var slot in points)
         {
             if (slot == null) continue;
-            var p = CharacterUtils.TransformPointUnscaled(spot.transform, slot.position);
-            if (!NavMesh.SamplePositionFilter(p, out var h, .45f, agent.agentTypeID, agent.areaMask))
+            var point = CharacterUtils.TransformPointUnscaled(spot.transform, slot.position);
+            if (!NavMesh.SamplePositionFilter(point, out var hit, .45f, agent.agentTypeID, agent.areaMask))
             { reason = "no matching NavMesh near authored exit"; continue; }
-            if (Mathf.Abs(h.position.y - p.y) > .2f) { reason = "authored exit projects to a different height"; continue; }
-            if (!NativeClear(p)) { reason = "native exit sweep blocked by environment"; continue; }
-            if (spot.transform.InverseTransformPoint(h.position).x <= 0f != slot.position.x <= 0f)
+            if (Mathf.Abs(hit.position.y - point.y) > .2f) { reason = "authored exit projects to a different height"; continue; }
+            if (!NativeClear(point)) { reason = "native exit sweep blocked by environment"; continue; }
+            if (spot.transform.InverseTransformPoint(hit.position).x <= 0f != slot.position.x <= 0f)
             { reason = "NavMesh projects across the chair center"; continue; }
             // Avoid the case where the only repair direction enters the
             // chair/rig. Try the other slot/projection before giving up.
-            var rigObstacle = SceneLifecyclePatches.ProjectionObstruction(__instance, origin, p) ??
-                SceneLifecyclePatches.ProjectionObstruction(__instance, origin, h.position);
+            var rigObstacle = SceneLifecyclePatches.ProjectionObstruction(__instance, origin, point) ??
+                SceneLifecyclePatches.ProjectionObstruction(__instance, origin, hit.position);
             if (rigObstacle != null) { reason = rigObstacle; continue; }
 
             __result = slot.position.x <= 0f ? 1f : -1f;
             Recovered++;
-            if (Recovered <= 8) Plugin.ModLog.LogInfo($"Chair exit recovered: character={character.name}; spot={spot.name}; navmeshOffset={Vector3.Distance(p, h.position):F3}m.");
+            if (Recovered <= 8) Plugin.ModLog.LogInfo($"Chair exit recovered: character={character.name}; spot={spot.name}; navmeshOffset={Vector3.Distance(point, hit.position):F3}m.");
             return false;
         }
 
