@@ -102,13 +102,13 @@ internal static class RenderingOptimizations
             if (Time.unscaledTime >= nextSceneCheck)
             {
                 nextSceneCheck = Time.unscaledTime + 1f;
-                int count = 17;
+                int stamp = 17;
                 for (int i = 0; i < SceneManager.sceneCount; i++)
                 {
                     var scene = SceneManager.GetSceneAt(i);
-                    count = count * 31 + scene.handle * 2 + (scene.isLoaded ? 1 : 0);
+                    stamp = stamp * 31 + scene.handle * 2 + (scene.isLoaded ? 1 : 0);
                 }
-                if (count != sceneStamp) { sceneStamp = count; if (!RestoreWet()) { Stop(); return; } RestartDiscovery(); }
+                if (stamp != sceneStamp) { sceneStamp = stamp; if (!RestoreWet()) { Stop(); return; } RestartDiscovery(); }
                 retired.Clear();
                 foreach (var entry in wet) if (entry.Value.Material == null) retired.Add(entry.Key);
                 foreach (int id in retired) wet.Remove(id);
