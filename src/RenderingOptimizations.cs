@@ -365,56 +365,56 @@ internal static class RenderingOptimizations
         Plugin.ModLog.LogInfo("Prepared verified umbrella open-state LODs and per-instance glass quality.");
     }
 
-    private static void UpdateUmbrella(Umbrella u, Vector3? cameraPosition)
+    private static void UpdateUmbrella(Umbrella umbrella, Vector3? cameraPosition)
     {
-        if (u.Group == null || u.Skin == null) return;
-        bool active = u.Group.gameObject.activeInHierarchy;
+        if (umbrella.Group == null || umbrella.Skin == null) return;
+        bool active = umbrella.Group.gameObject.activeInHierarchy;
         Span<float> shapes = stackalloc float[12];
         bool open = false;
         if (active)
         {
-            shapes[11] = u.Skin.GetBlendShapeWeight(11);
+            shapes[11] = umbrella.Skin.GetBlendShapeWeight(11);
             if (float.IsFinite(shapes[11]) && shapes[11] >= 99.9f)
             {
-                for (int i = 1; i < shapes.Length - 1; i++) shapes[i] = u.Skin.GetBlendShapeWeight(i);
+                for (int i = 1; i < shapes.Length - 1; i++) shapes[i] = umbrella.Skin.GetBlendShapeWeight(i);
                 open = RenderPolicy.FullyOpen(shapes);
             }
         }
-        u.StableOpenFrames = open ? Math.Min(2, u.StableOpenFrames + 1) : 0;
-        bool wanted = u.StableOpenFrames >= 2;
-        if (wanted != u.OpenLods)
+        umbrella.StableOpenFrames = open ? Math.Min(2, umbrella.StableOpenFrames + 1) : 0;
+        bool wanted = umbrella.StableOpenFrames >= 2;
+        if (wanted != umbrella.OpenLods)
         {
-            u.Group.SetLODs(new Il2CppReferenceArray<LOD>(wanted ? u.Open : u.Original));
-            foreach (var alternative in u.Alternatives) if (alternative != null) alternative.gameObject.SetActive(wanted);
-            if (wanted) u.Group.RecalculateBounds();
-            else { u.Group.size = u.OriginalSize; u.Group.localReferencePoint = u.OriginalReference; }
-            u.OpenLods = wanted;
+            umbrella.Group.SetLODs(new Il2CppReferenceArray<LOD>(wanted ? umbrella.Open : umbrella.Original));
+            foreach (var alternative in umbrella.Alternatives) if (alternative != null) alternative.gameObject.SetActive(wanted);
+            if (wanted) umbrella.Group.RecalculateBounds();
+            else { umbrella.Group.size = umbrella.OriginalSize; umbrella.Group.localReferencePoint = umbrella.OriginalReference; }
+            umbrella.OpenLods = wanted;
         }
 
         int tier = 0;
         if (active && cameraPosition != null)
         {
             var camera = cameraPosition.Value;
-            var bounds = u.Skin.bounds.center;
+            var bounds = umbrella.Skin.bounds.center;
             tier = RenderPolicy.BlurTier(MathF.Sqrt(DistantPresentationPolicy.SquaredDistance(
-                camera.x, camera.y, camera.z, bounds.x, bounds.y, bounds.z)), u.Tier);
+                camera.x, camera.y, camera.z, bounds.x, bounds.y, bounds.z)), umbrella.Tier);
         }
-        if (tier == u.Tier) return;
-        u.Glass.SetFloat("_BlurSamples", tier switch { 1 => Math.Min(8f, u.OriginalSamples), 0 => u.OriginalSamples, _ => 1f });
-        u.Glass.SetFloat("_BlurIntensity", tier == 2 ? 0f : u.OriginalIntensity);
-        u.Tier = tier;
+        if (tier == umbrella.Tier) return;
+        umbrella.Glass.SetFloat("_BlurSamples", tier switch { 1 => Math.Min(8f, umbrella.OriginalSamples), 0 => umbrella.OriginalSamples, _ => 1f });
+        umbrella.Glass.SetFloat("_BlurIntensity", tier == 2 ? 0f : umbrella.OriginalIntensity);
+        umbrella.Tier = tier;
     }
 
-    private static bool RestoreUmbrella(Umbrella u)
+    private static bool RestoreUmbrella(Umbrella umbrella)
     {
         bool complete = TryRestore("umbrella LOD/bounds", () =>
         {
-            if (u.Group != null) { u.Group.SetLODs(new Il2CppReferenceArray<LOD>(u.Original)); u.Group.size = u.OriginalSize; u.Group.localReferencePoint = u.OriginalReference; }
+            if (umbrella.Group != null) { umbrella.Group.SetLODs(new Il2CppReferenceArray<LOD>(umbrella.Original)); umbrella.Group.size = umbrella.OriginalSize; umbrella.Group.localReferencePoint = umbrella.OriginalReference; }
         });
-        foreach (var r in u.Alternatives) complete &= TryRestore("umbrella alternate renderer", () => { if (r != null) r.gameObject.SetActive(false); });
+        foreach (var alternative in umbrella.Alternatives) complete &= TryRestore("umbrella alternate renderer", () => { if (alternative != null) alternative.gameObject.SetActive(false); });
         bool materials = true;
-        foreach (var (r, m) in u.Materials) materials &= TryRestore("umbrella material", () => { if (r != null) r.sharedMaterials = new Il2CppReferenceArray<Material>(m); });
-        if (materials) complete &= TryRestore("umbrella glass release", () => { if (u.Glass != null) UnityEngine.Object.Destroy(u.Glass); });
+        foreach (var (renderer, original) in umbrella.Materials) materials &= TryRestore("umbrella material", () => { if (renderer != null) renderer.sharedMaterials = new Il2CppReferenceArray<Material>(original); });
+        if (materials) complete &= TryRestore("umbrella glass release", () => { if (umbrella.Glass != null) UnityEngine.Object.Destroy(umbrella.Glass); });
         return complete && materials;
     }
 
