@@ -275,7 +275,7 @@ namespace NivalisUnofficialPatch
             Vector3 cameraPosition = camera != null ? camera.transform.position : Vector3.zero;
             bool recountCharacters = scene != sceneName || Time.realtimeSinceStartupAsDouble >= nextCensus;
             int lodGroups = 0, skinned = 0, renderersEnabled = 0, renderersVisible = 0;
-            int manualUpdates = 0, animators = 0, cullUpdate = 0;
+            int manualUpdates = 0, animators = 0, alwaysAnimate = 0;
             long vertices = 0, bones = 0;
             if (Nivalis.GhostSystem.Ai.Agent.instances != null)
             {
@@ -338,7 +338,7 @@ namespace NivalisUnofficialPatch
                         animators++;
                         if (animator.cullingMode == AnimatorCullingMode.AlwaysAnimate)
                         {
-                            cullUpdate++;
+                            alwaysAnimate++;
                         }
                     }
                 }
@@ -358,7 +358,7 @@ namespace NivalisUnofficialPatch
                     vertices,
                     bones,
                     animators,
-                    always_animate_animators = cullUpdate
+                    always_animate_animators = alwaysAnimate
                 };
                 nextCensus = Time.realtimeSinceStartupAsDouble + 30.0;
             }
