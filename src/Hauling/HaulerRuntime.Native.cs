@@ -207,7 +207,7 @@ internal static partial class HaulerRuntime
 
     private sealed record WorkEndpoint(Ghost Ghost, IGhostView Owner, AISpot Spot);
 
-    internal static bool it(GreenhouseCrew crew)
+    internal static bool HasGoods(GreenhouseCrew crew)
     {
         return inventories.TryGetValue(crew.Key, out var inventory) && (inventory.Cargo.ItemCount != 0 || inventory.Surplus.ItemCount != 0);
     }
