@@ -68,9 +68,9 @@ internal static partial class HaulerRuntime
         if (retireUnemployed)
         {
             retireUnemployed = false;
-            foreach (var unused in Document.Greenhouses.Values)
-                foreach (var candidate in unused.Candidates)
-                    if (candidate.Id != unused.Employee && people.TryGetValue(candidate.Id, out var unemployed))
+            foreach (var crew in Document.Greenhouses.Values)
+                foreach (var candidate in crew.Candidates)
+                    if (candidate.Id != crew.Employee && people.TryGetValue(candidate.Id, out var unemployed))
                         try { HaulSpawn.Retire(unemployed); }
                         catch (Exception exception) { ModFaults.Report("Unused worker display retirement", exception); }
         }
