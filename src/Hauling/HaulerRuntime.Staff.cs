@@ -417,9 +417,9 @@ internal static partial class HaulerRuntime
         CleanupWork cleanup = new();
         foreach (var entry in ownedPeople)
         {
-            Ai.Person person = entry.Item1;
+            Ai.Person person = entry.Person;
             IntPtr pointer = person.Pointer;
-            Ai.ActionPriorityList actions = entry.Item2;
+            Ai.ActionPriorityList actions = entry.Priorities;
             bool unregistered = false;
             List<Ai.AgentGhost> workers = ghostManager != null ?
                 HaulSpawn.OwnedGhosts(person, ghostManager) : new();
