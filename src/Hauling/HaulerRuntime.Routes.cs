@@ -20,10 +20,10 @@ internal static partial class HaulerRuntime
     {
         if (!target.HasLoadedView || reference.SpotId < 0) return false;
         var view=target.LoadedView;
-        var static_=view?.TryCast<StaticGhostViewBase>();
-        if(static_!=null&&static_._spots==null)static_.RegisterSpotsInternal();
-        var spots=static_?._spots;
-        if(static_==null){var greenhouse=view?.TryCast<GreenhouseModuleView>();if(greenhouse!=null){if(greenhouse._spots==null)greenhouse.RegisterSpotsInternal();spots=greenhouse._spots;}else{var customer=view?.TryCast<Agent>();if(customer!=null){if(customer._spots==null)customer.RegisterSpotsInternal();spots=customer._spots;}}}
+        var staticView=view?.TryCast<StaticGhostViewBase>();
+        if(staticView!=null&&staticView._spots==null)staticView.RegisterSpotsInternal();
+        var spots=staticView?._spots;
+        if(staticView==null){var greenhouse=view?.TryCast<GreenhouseModuleView>();if(greenhouse!=null){if(greenhouse._spots==null)greenhouse.RegisterSpotsInternal();spots=greenhouse._spots;}else{var customer=view?.TryCast<Agent>();if(customer!=null){if(customer._spots==null)customer.RegisterSpotsInternal();spots=customer._spots;}}}
         int index=reference.SpotId;if(spots==null||index>=spots.Count)return false;var spot=spots[index];
         return spot!=null&&(spot.transform.position-(target.Position+target.Rotation*reference.PositionOffset)).sqrMagnitude<0.01f;
     }
