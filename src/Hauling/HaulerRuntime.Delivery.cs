@@ -281,14 +281,14 @@ internal static partial class HaulerRuntime
         foreach (var restaurant in Restaurants())
         {
             var crop = group.First().Type;
-            var inventory = restaurant.RuntimeData;
+            var data = restaurant.RuntimeData;
             var target = crop.RequiresRefridgeration
-                ? inventory.JointInventory.RefridgeratedInventory
-                : inventory.JointInventory.NormalInventory;
+                ? data.JointInventory.RefridgeratedInventory
+                : data.JointInventory.NormalInventory;
             var free = FreeCapacity(target);
             if (free == 0) continue;
             var home = Home(crew.Greenhouse);
-            var travel = home is null ? 600 : RouteEstimate(crew, home.SceneIndex, home.Position, inventory);
+            var travel = home is null ? 600 : RouteEstimate(crew, home.SceneIndex, home.Position, data);
             var unloading = HaulTiming.Handling(180, Efficiency(crew));
             if (!HaulTiming.Fits(Now, crew.Options.ShiftEnd(Now), travel, 0, unloading)) continue;
             crew.Job = new HaulJob
