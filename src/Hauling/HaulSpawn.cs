@@ -92,9 +92,8 @@ internal static partial class HaulSpawn {
         AgentGhost existing = Reconcile(person);
         if (existing != null) {
             WanderPointGhost destination = Arrival(home, connected);
-            AgentGhost ghost = existing;
-            var transfer = ghost.Transform; transfer.Position = destination.Spot.GetPosition(destination);
-            GhostManager.TransferGhostToScene(ghost, destination.SceneIndex, transfer);
+            var transfer = existing.Transform; transfer.Position = destination.Spot.GetPosition(destination);
+            GhostManager.TransferGhostToScene(existing, destination.SceneIndex, transfer);
             return;
         }
         if (person.RuntimeData == null) throw new InvalidOperationException("Employee data is not initialized.");
