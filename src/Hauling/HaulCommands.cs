@@ -3,7 +3,6 @@ using Nivalis.GhostSystem.Ai;
 using Il2CppInterop.Runtime.Injection;
 using Nivalis;
 using Nivalis.AISpot;
-using CT = Nivalis.GhostSystem.Ai.CharacterCommand;
 namespace NivalisUnofficialPatch.Hauling;
 internal static partial class HaulCommands
 {
@@ -54,7 +53,7 @@ internal static partial class HaulCommands
         return true;
     }
 
-    internal static void Assign(AgentGhost worker, Ghost destination, CT command)
+    internal static void Assign(AgentGhost worker, Ghost destination, CharacterCommand command)
     {
         if (!IsAction(worker)) Initialize(worker);
         else HaulPresentation.Cancel(worker);
@@ -64,7 +63,7 @@ internal static partial class HaulCommands
 
     internal static bool RunningIdle(AgentGhost worker)
     {
-        CT command = worker.CharacterCommand;
+        CharacterCommand command = worker.CharacterCommand;
         return NativeTypes.Is<IdleInSpotCommand>(command)
             && command.Result == ActionResult.Pending;
     }
@@ -73,7 +72,7 @@ internal static partial class HaulCommands
     {
         if (RunningIdle(worker) && Matches(worker.CharacterCommand
                 .TryCast<SpotCommand>(), target, spot)) return true;
-        CT command = worker.CharacterCommand;
+        CharacterCommand command = worker.CharacterCommand;
         if (NativeTypes.Is<IdleInSpotCommand>(command)
             && command.Result == ActionResult.Failed)
         {
@@ -101,7 +100,7 @@ internal static partial class HaulCommands
 
     internal static bool Received(AgentGhost worker)
     {
-        CT command = worker.CharacterCommand;
+        CharacterCommand command = worker.CharacterCommand;
         if (command == null || command.Result != ActionResult.Pending) return false;
         if (!worker.HasLoadedView) return true;
         var agent = worker.LoadedView?.TryCast<Agent>();
