@@ -158,7 +158,7 @@ namespace NivalisUnofficialPatch.Hauling
                      inventory.Available(Item(planSeed)._seeds) > 0);
                 if (!eligible || (bed.ReadyForHarvest &&
                     inventory.Surplus.ItemCount +
-                    home.CalculateYield(bed) + 2 > 128)) continue;
+                    home.CalculateYield(bed) + 2 > HaulInventory.SurplusLimit)) continue;
                 int duration = HaulTiming.Handling(180, Efficiency(crew));
                 if (Now + duration >= crew.Options.ShiftEnd(Now))
                 {
@@ -181,7 +181,7 @@ namespace NivalisUnofficialPatch.Hauling
                 return;
             }
 
-            crew.Status = inventory.Surplus.ItemCount >= 128 ?
+            crew.Status = inventory.Surplus.ItemCount >= HaulInventory.SurplusLimit ?
                 "Storage full" : "Waiting for crops or planting supplies";
             if (primary.Gardening.BuySupplies &&
                 PlanSupplies(crew, home, primary)) return;
@@ -206,7 +206,7 @@ namespace NivalisUnofficialPatch.Hauling
                 Document.Greenhouses.Values,
                 crew,
                 Inventory(crew).Surplus.ItemCount,
-                128,
+                HaulInventory.SurplusLimit,
                 other => Inventory(other).Cargo.ItemCount);
         }
 
