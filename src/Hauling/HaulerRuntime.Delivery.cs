@@ -157,7 +157,7 @@ internal static partial class HaulerRuntime
             var crop = group.First().Type;
             var claimed = Document.Greenhouses.Values.Where(state => state.Greenhouse == crew.Greenhouse && state.Job.Crop == crop.Guid
                 && HaulReservations.Active(state, Now)).Sum(state => state.Job.Reserved);
-            var quantity = (int)Math.Max(0, inventory.Available(crop) - claimed - PlantingReserve(crew.Greenhouse, crop.Guid));
+            var quantity = Math.Max(0, inventory.Available(crop) - claimed - PlantingReserve(crew.Greenhouse, crop.Guid));
             if (quantity == 0) continue;
             usable = true;
             var demands = Demands(crew, crop, home).Where(d => d.Route >= 0 && crew.Options.Allows(d.Venue)).ToList();

@@ -56,6 +56,6 @@ internal static partial class HaulerRuntime
         var hops=SectorHops(scene,target.SceneIndex);float real=-1;
         try{var waypoints=WanderPointManager.Instance;if(waypoints!=null)real=waypoints.AppendNodePathDistance(scene,origin,target.SceneIndex,target.Position);}
         catch(Exception error){Plugin.ModLog.LogWarning("Greenhouse travel distance unavailable; using sector estimate: "+error.Message);}
-        return real>=0&&float.IsFinite(real)?HaulTiming.Travel((float)real,hops,Efficiency(crew)):HaulTiming.Travel(LocalLeg(scene,origin,out var fromMissing)+LocalLeg(target.SceneIndex,target.Position,out var toMissing),hops,Efficiency(crew),fromMissing+toMissing);
+        return real>=0&&float.IsFinite(real)?HaulTiming.Travel(real,hops,Efficiency(crew)):HaulTiming.Travel(LocalLeg(scene,origin,out var fromMissing)+LocalLeg(target.SceneIndex,target.Position,out var toMissing),hops,Efficiency(crew),fromMissing+toMissing);
     }
 }
