@@ -76,8 +76,7 @@ internal static partial class HaulCommands
         if (NativeTypes.Is<IdleInSpotCommand>(command)
             && command.Result == ActionResult.Failed)
         {
-            HaulJob job = crew.Job;
-            if (++job.FailedInteractions >= 4)
+            if (++crew.Job.FailedInteractions >= 4)
                 throw new WorkerEndpointException("Worker interaction failed repeatedly; goods retained",
                     new InvalidOperationException(
                         $"Native idle failed: person={crew.Employee}, ghost={worker.Id}, " +
@@ -114,12 +113,12 @@ internal static partial class HaulCommands
         action = null; failed = false;
         AgentActionType retired = ownedType;
         ownedType = null;
-        CleanupWork records = new();
-        records.Add("Worker action type destruction", () =>
+        CleanupWork cleanup = new();
+        cleanup.Add("Worker action type destruction", () =>
         {
             if (retired != null) UnityEngine.Object.Destroy(retired);
         });
-        CleanupRetries.Submit(records);
+        CleanupRetries.Submit(cleanup);
     }
     [HarmonyLib.HarmonyPatch(typeof(AgentGhost), nameof(AgentGhost.SaveInternal))]
     private static class SaveWorker
