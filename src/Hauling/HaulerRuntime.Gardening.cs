@@ -247,7 +247,7 @@ namespace NivalisUnofficialPatch.Hauling
             int bestPrice = 0;
             int bestHops = 0;
             int bestCount = 0;
-            foreach (string cropId in System.Linq.Enumerable.Distinct<string>(
+            foreach (string seedId in System.Linq.Enumerable.Distinct<string>(
                          primary.CropPlans.Values
                            .Select(Item)
                            .Select(crop => crop._seeds)
@@ -255,23 +255,23 @@ namespace NivalisUnofficialPatch.Hauling
                            .Select(seed => seed.Guid)))
             {
                 int count =
-                    PlantingReserve(crew.Greenhouse, cropId) -
-                    Inventory(crew).Available(Item(cropId));
+                    PlantingReserve(crew.Greenhouse, seedId) -
+                    Inventory(crew).Available(Item(seedId));
                 foreach (GreenhouseCrew other in Document.Greenhouses.Values)
                     if (other.Greenhouse == crew.Greenhouse &&
-                        other.Job.Crop == cropId)
+                        other.Job.Crop == seedId)
                     {
                         if (other.Job.Phase is HaulPhase.ToSupplies
                             or HaulPhase.DepositSupplies)
                             count -= other.Job.Reserved;
                         count -= HaulInventoryQueries.CountUsable(
                             Inventory(other).Cargo,
-                            cropId);
+                            seedId);
                     }
 
                 if (count <= 0)
                     continue;
-                ItemType item = Item(cropId);
+                ItemType item = Item(seedId);
                 using var handle =
                     Singleton<EconomyManager>.Instance.GetVendorsByItem(
                         item,
@@ -391,7 +391,7 @@ namespace NivalisUnofficialPatch.Hauling
                 return;
             }
 
-            ItemType crop = Item(crew.Job.Crop);
+            ItemType seed = Item(crew.Job.Crop);
             Vendor vendor = null;
             if (supplyTrips.TryGetValue(crew.Key, out var trip) &&
                 ReferenceEquals(trip.Job, crew.Job))
@@ -400,7 +400,7 @@ namespace NivalisUnofficialPatch.Hauling
             {
                 using var handle =
                     Singleton<EconomyManager>.Instance.GetVendorsByItem(
-                        crop,
+                        seed,
                         out var reference);
                 foreach (SupplierEntry entry in
                          ManagerPlanning.ReadSuppliers(reference.Pointer))
@@ -474,7 +474,7 @@ namespace NivalisUnofficialPatch.Hauling
             }
 
             int price = vendor.GetItemBuyCost(
-                crop,
+                seed,
                 FoodFreshness.Full);
             int budget = For(home).Gardening.Budget(
                 PlayerManager.Instance.LocalPlayer.Inventory.Money,
@@ -492,18 +492,18 @@ namespace NivalisUnofficialPatch.Hauling
             int quantity = Math.Min(
                 crew.Job.Reserved,
                 Math.Min(
-                    vendor.Container.GetItemCount(crop),
+                    vendor.Container.GetItemCount(seed),
                     price == 0 ? crew.Job.Reserved : budget / price));
             int alreadyCommitted =
                 PlantingReserve(
                     crew.Greenhouse,
-                    crop.Guid) -
-                Inventory(crew).Available(crop);
+                    seed.Guid) -
+                Inventory(crew).Available(seed);
             foreach (GreenhouseCrew other in Document.Greenhouses.Values)
                 if (other.Greenhouse == crew.Greenhouse)
                 {
                     if (other.Key != crew.Key &&
-                        other.Job.Crop == crop.Guid &&
+                        other.Job.Crop == seed.Guid &&
                         other.Job.Phase is HaulPhase.ToSupplies
                             or HaulPhase.DepositSupplies)
                         alreadyCommitted -= other.Job.Reserved;
@@ -512,7 +512,7 @@ namespace NivalisUnofficialPatch.Hauling
                         alreadyCommitted -=
                             HaulInventoryQueries.CountUsable(
                                 otherInventory.Cargo,
-                                crop.Guid);
+                                seed.Guid);
                 }
 
             int storageRoom = SupplyStorageRoom(crew);
@@ -545,7 +545,7 @@ namespace NivalisUnofficialPatch.Hauling
             if (!IngredientTrade.Execute(
                     new GardenSupplyTrade(
                         vendor,
-                        crop,
+                        seed,
                         Inventory(crew).Cargo),
                     quantity,
                     price))
@@ -565,7 +565,7 @@ namespace NivalisUnofficialPatch.Hauling
                     .Cast<IShopUser>(),
                 null,
                 vendor.Cast<IItemShop>(),
-                crop,
+                seed,
                 FoodFreshness.Full,
                 quantity);
             Singleton<EconomyManager>.Instance.RegisterTransaction(
