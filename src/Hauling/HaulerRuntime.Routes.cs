@@ -29,7 +29,7 @@ internal static partial class HaulerRuntime
     }
     private static void ReleaseDoorSpots()
     {
-        var cleanup=new CleanupWork();foreach(var inherited in doorPassages)foreach(var spot in new[]{inherited.Outside,inherited.Inside})cleanup.Add("Greenhouse doorway removal",()=>{if(spot==null)return;if(inherited.Area!=null){var spots=inherited.Area._spots;if(spots!=null){var index=spots.IndexOf(spot);if(index>=0)spots[index]=null;}}UnityEngine.Object.Destroy(spot.gameObject);});
+        var cleanup=new CleanupWork();foreach(var passage in doorPassages)foreach(var spot in new[]{passage.Outside,passage.Inside})cleanup.Add("Greenhouse doorway removal",()=>{if(spot==null)return;if(passage.Area!=null){var spots=passage.Area._spots;if(spots!=null){var index=spots.IndexOf(spot);if(index>=0)spots[index]=null;}}UnityEngine.Object.Destroy(spot.gameObject);});
         doorPassages.Clear();CleanupRetries.Submit(cleanup);
     }
     private static void ReleaseWorkSpots()
