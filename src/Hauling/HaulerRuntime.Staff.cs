@@ -169,11 +169,11 @@ internal static partial class HaulerRuntime
         foreach (HaulCandidate existing in crew.Candidates)
             used.Add(existing.Template);
         List<HaulCandidate> generated = new();
-        for (int candidateItem = crew.Candidates.Count;
-            candidateItem < 6; candidateItem++)
+        for (int candidateIndex = crew.Candidates.Count;
+            candidateIndex < 6; candidateIndex++)
         {
             string id = HaulingDocument.Identity(crew.Greenhouse,
-                HaulingDocument.CandidateIndex(crew.Slot, candidateItem));
+                HaulingDocument.CandidateIndex(crew.Slot, candidateIndex));
             int offset = (int)(Convert.ToUInt32(id.Substring(8, 8), 16) %
                 (uint)candidates.Length);
             Ai.Person person = candidates[offset];
@@ -185,7 +185,7 @@ internal static partial class HaulerRuntime
                 }
             used.Add(person.Guid);
             int band = Math.Clamp((skill.LevelCount - 1) *
-                (candidateItem % 3 + 1) / 4, 0, skill.LevelCount - 1);
+                (candidateIndex % 3 + 1) / 4, 0, skill.LevelCount - 1);
             generated.Add(new()
             {
                 Id = id,
@@ -222,8 +222,8 @@ internal static partial class HaulerRuntime
     {
         Il2CppSystem.Collections.Generic.List<Ai.Person> people =
             manager.database.People;
-        for (int item = 0; item < people.Count; item++)
-            yield return people[item];
+        for (int index = 0; index < people.Count; index++)
+            yield return people[index];
     }
     internal static void AfterPeopleLoad()
     {
