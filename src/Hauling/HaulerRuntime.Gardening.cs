@@ -247,12 +247,12 @@ namespace NivalisUnofficialPatch.Hauling
             int bestPrice = 0;
             int bestHops = 0;
             int bestCount = 0;
-            foreach (string seedId in System.Linq.Enumerable.Distinct<string>(
-                         primary.CropPlans.Values
+            foreach (string seedId in primary.CropPlans.Values
                            .Select(Item)
                            .Select(crop => crop._seeds)
                            .Where(seed => seed != null)
-                           .Select(seed => seed.Guid)))
+                           .Select(seed => seed.Guid)
+                           .Distinct())
             {
                 int count =
                     PlantingReserve(crew.Greenhouse, seedId) -
