@@ -60,7 +60,7 @@ internal static partial class HaulerRuntime
                     if (entry.View != null && entry.Spot != null)
                     {
                         Il2CppSystem.Collections.Generic.List<AISpot>
-                            spots = ((StaticGhostViewBase)entry.View)._spots;
+                            spots = entry.View._spots;
                         if (spots != null)
                         {
                             int index = spots.IndexOf(entry.Spot);
