@@ -11,7 +11,7 @@ using Il2CppMscorlib = Il2CppSystem;
 // Safe IL2CPP adapter for Nivalis inventory save payloads.
 namespace NivalisUnofficialPatch.Hauling
 {
-    // IL2CPP collection marshalling for Nivalis item tuples and saved hauling jobs.
+    // IL2CPP collection marshalling for Nivalis item tuples.
     internal static class HaulInventoryPayload
     {
         private static nint CheckedArray(Il2CppMscorlib.Collections.Generic.List<Il2CppMscorlib.ValueTuple<int, int, int, int>> list,

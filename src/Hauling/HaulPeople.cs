@@ -11,7 +11,7 @@ using Nivalis.SkillSystem;
 using NivalisUnofficialPatch.Core;
 using UnityEngine;
 
-// IL2CPP item access and persistence for haulers and venue workers.
+// IL2CPP person access and persistence for haulers and venue workers.
 namespace NivalisUnofficialPatch.Hauling
 {
 

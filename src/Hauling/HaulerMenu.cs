@@ -71,7 +71,7 @@ internal static partial class HaulerMenu
         }
     }
 
-    [SuppressMessage("Style", "IDE0060", Justification = "Harmony postfix signature")]
+    [SuppressMessage("Style", "IDE0060", Justification = "Harmony prefix signature")]
     [HarmonyPatch(typeof(GreenhouseConsoleUI), nameof(GreenhouseConsoleUI.Close))]
     private static class Back
     {
@@ -81,7 +81,7 @@ internal static partial class HaulerMenu
             !views.TryGetValue(__instance.GetInstanceID(), out var view) || !view.Cancel();
     }
 
-    [SuppressMessage("Style", "IDE0060", Justification = "Harmony postfix signature")]
+    [SuppressMessage("Style", "IDE0060", Justification = "Harmony prefix signature")]
     [HarmonyPatch(typeof(GreenhouseConsoleUI), nameof(GreenhouseConsoleUI.Hide))]
     private static class Hidden
     {
@@ -113,7 +113,7 @@ internal static partial class HaulerMenu
         }
     }
 
-    [SuppressMessage("Style", "IDE0060", Justification = "Harmony postfix signature")]
+    [SuppressMessage("Style", "IDE0060", Justification = "Harmony prefix signature")]
     [HarmonyPatch(typeof(GreenhouseConsoleUI), nameof(GreenhouseConsoleUI.OnDestroy))]
     private static class Destroyed
     {
